@@ -145,7 +145,7 @@ internal sealed class ClienteDoVigia
 
     /// <summary>
     /// Only a literal true counts for each flag, so a missing flag or "ok": "true" as a string
-    /// reads as off. {"ok":true,"ocupado":true} gives Ocupado, {"ok":true} gives SolicitadoNow, and
+    /// reads as off. {"ok":true,"ocupado":true} gives Ocupado, {"ok":true} gives Conectado, and
     /// {} gives Falhou.
     /// </summary>
     public static ResultadoDeConectar InterpretarConectar(string json)
@@ -163,7 +163,7 @@ internal sealed class ClienteDoVigia
             if (!Ligado("ok"))
                 return ResultadoDeConectar.Falhou;
 
-            return Ligado("ja_conectado") ? ResultadoDeConectar.JaConectado : ResultadoDeConectar.SolicitadoNow;
+            return Ligado("ja_conectado") ? ResultadoDeConectar.JaConectado : ResultadoDeConectar.Conectado;
         }
         catch (Exception ex) when (ex is JsonException or InvalidOperationException)
         {

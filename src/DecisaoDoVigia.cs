@@ -69,9 +69,9 @@ internal static class DecisaoDoVigia
                 {
                     var chave = ChaveDeConexao(idDoSave);
 
-                    return jaAvisado(chave)
+                    return DaAgenda(idDoSave, hoje, agenda, jaAvisado) ?? (jaAvisado(chave)
                         ? null
-                        : new Aviso(AcaoDoAviso.Conectar, MotivoDoAviso.NaoConectado, false, new[] { chave });
+                        : new Aviso(AcaoDoAviso.Conectar, MotivoDoAviso.NaoConectado, false, new[] { chave }));
                 }
 
             case SituacaoDoApp.MesmoSave:

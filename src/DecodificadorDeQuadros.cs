@@ -78,13 +78,13 @@ internal sealed class DecodificadorDeQuadros : IDisposable
     /// <summary>
     /// A sequencia do ultimo JPEG que chegou, decodificado ou nao
     /// </summary>
-    public long UltimaSequencia => Interlocked.Read(in sequencia);
+    public long UltimaSequencia => Interlocked.Read(ref sequencia);
     private long sequencia;
 
     /// <summary>
     /// Quadros decodificados desde que a decodificacao comecou
     /// </summary>
-    public long Decodificados => Interlocked.Read(in decodificados);
+    public long Decodificados => Interlocked.Read(ref decodificados);
 
     /// <summary>
     /// O tempo medio de decodificacao de um quadro, em milissegundos
@@ -93,13 +93,13 @@ internal sealed class DecodificadorDeQuadros : IDisposable
     {
         get
         {
-            long contados = Interlocked.Read(in decodificados);
+            long contados = Interlocked.Read(ref decodificados);
 
             // For a Stopwatch.Frequency of 10,000,000, 50,000,000 ticks over 100 frames give 5,000
             // ms in total, so 50 ms per frame; failed decodes add neither ticks nor count.
             return contados == 0
                 ? 0
-                : Interlocked.Read(in ticksDecodificando) * 1000.0 / Stopwatch.Frequency / contados;
+                : Interlocked.Read(ref ticksDecodificando) * 1000.0 / Stopwatch.Frequency / contados;
         }
     }
 

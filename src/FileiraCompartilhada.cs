@@ -235,6 +235,12 @@ namespace FMActionLink.FMSH
         internal static bool NaPelriTec(VisualElement caixaDeAcoes) => caixaDeAcoes != null && MenusDaPelriTec(caixaDeAcoes) != null;
 
         /// <summary>
+        /// Se a tela está na skin MrTini, a dos menus do PelriTec: pela mesma regra de <see cref="SkinDosBotoes"/>, os menus ao lado
+        /// da caixa ou a skin carregada, e nunca sob o cabeçalho da Jonukas.
+        /// </summary>
+        internal static bool NaMrTini(VisualElement caixaDeAcoes) => SkinDosBotoes(caixaDeAcoes) == "pelritec";
+
+        /// <summary>
         /// A casa da fileira: a linha do cabeçalho na Jonukas, o pai da caixa com os menus do PelriTec, ou a própria caixa.
         /// </summary>
         private static VisualElement CasaDaFileira(VisualElement caixaDeAcoes)

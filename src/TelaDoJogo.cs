@@ -3,11 +3,12 @@
  * the Mac it also adds the origin of the game window's client area.
  */
 using System.Runtime.InteropServices;
-using Mac = FMActionLink.Mac.MacOS;
 using UnityEngine;
 using UnityEngine.UIElements;
 
 namespace FMActionLink.FMSH;
+
+using Mac = FMActionLink.Mac.MacOS;
 
 /// <summary>
 /// A tela: onde um elemento da interface do jogo aparece, em pixels de tela.

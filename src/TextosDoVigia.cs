@@ -25,8 +25,8 @@ internal static class TextosDoVigia
         return motivo switch
         {
             MotivoDoAviso.NaoConectado => pt ? "O FMSH não está conectado a este save" : "FMSH is not connected to this save",
-            MotivoDoAviso.AutoSnapshot => pt ? (atrasado ? "Auto snapshot pendente" : "Auto snapshot hoje") : (atrasado ? "Auto snapshot pending" : "Auto snapshot today"),
-            MotivoDoAviso.SeasonTracker => pt ? (atrasado ? "Season Tracker: leitura pendente" : "Season Tracker: leitura hoje") : (atrasado ? "Season Tracker: reading pending" : "Season Tracker: reading today"),
+            MotivoDoAviso.FaltaAutoSnapshot => pt ? (atrasado ? "Auto snapshot pendente" : "Auto snapshot hoje") : (atrasado ? "Auto snapshot pending" : "Auto snapshot today"),
+            MotivoDoAviso.FaltaCheckup => pt ? (atrasado ? "Season Tracker: leitura pendente" : "Season Tracker: leitura hoje") : (atrasado ? "Season Tracker: reading pending" : "Season Tracker: reading today"),
             _ => pt ? (atrasado ? "Auto snapshot e Season Tracker pendentes" : "Auto snapshot e Season Tracker hoje") : (atrasado ? "Auto snapshot and Season Tracker pending" : "Auto snapshot and Season Tracker today"),
         };
     }

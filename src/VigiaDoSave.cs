@@ -249,7 +249,7 @@ internal static class VigiaDoSave
         if (aviso.Acao == AcaoDoAviso.AbrirFmsh && (AbrirSozinho?.Value ?? false))
         {
             AvisoDoVigia.Mostrar(texto, TextosDoVigia.Botao(aviso.Acao, idioma), () => { });
-            AvisoDoVigia.MostrarEstado(TextosDoVigia.Estado(EstadoDaAcao.AbrindoFmsh, idioma), tarefaEmCurso: false);
+            AvisoDoVigia.MostrarEstado(TextosDoVigia.Estado(EstadoDaAcao.AbrindoFmsh, idioma), manterBotao: false);
             AppFmsh.AbrirSemPedido();
         }
         else
@@ -274,7 +274,7 @@ internal static class VigiaDoSave
 
         // The status line appears at once; the connect reply arrives later through
         // prontosDeConectar, tagged with the save id it was made for.
-        AvisoDoVigia.MostrarEstado(TextosDoVigia.Estado(EstadoDaAcao.Conectando, Idioma()), tarefaEmCurso: false);
+        AvisoDoVigia.MostrarEstado(TextosDoVigia.Estado(EstadoDaAcao.Conectando, Idioma()), manterBotao: false);
 
         _ = Task.Run(async () =>
         {
@@ -301,10 +301,10 @@ internal static class VigiaDoSave
                 break;
             case ResultadoDeConectar.Ocupado:
                 // Busy and every other failure keep the warning open and replace its status text.
-                AvisoDoVigia.MostrarEstado(TextosDoVigia.Estado(EstadoDaAcao.Ocupado, Idioma()), tarefaEmCurso: true);
+                AvisoDoVigia.MostrarEstado(TextosDoVigia.Estado(EstadoDaAcao.Ocupado, Idioma()), manterBotao: true);
                 break;
             default:
-                AvisoDoVigia.MostrarEstado(TextosDoVigia.Estado(EstadoDaAcao.Falhou, Idioma()), tarefaEmCurso: true);
+                AvisoDoVigia.MostrarEstado(TextosDoVigia.Estado(EstadoDaAcao.Falhou, Idioma()), manterBotao: true);
                 break;
         }
     }
