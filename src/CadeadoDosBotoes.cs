@@ -116,7 +116,7 @@ namespace FMActionLink.Cadeado
             if (cadeado != null && cadeado.resolvedStyle.display != DisplayStyle.None) cadeado.style.display = DisplayStyle.None;
         }
 
-        private static string Chave(string tela, string skin, string botao) => tela + "|x|" + botao;
+        private static string Chave(string tela, string skin, string botao) => tela + "|" + skin + "|" + botao;
 
         /// <summary>O mouse no espaço do painel: o Input System conta y de baixo para cima.</summary>
         private static Vector2 PontoDoMouse(Mouse mouse, IPanel painel)
@@ -172,25 +172,23 @@ namespace FMActionLink.Cadeado
             }
         }
 
-        /// <summary>Cria o cadeado na primeira vez e o leva para a fileira dos botões, à direita dela.</summary>
+        /// <summary>Cria o cadeado na primeira vez e o põe na fileira dos botões, depois do último.</summary>
         private void Mostrar(VisualElement fileira)
         {
             if (cadeado == null)
             {
+                // No fluxo da fileira, e não solto por cima: a fileira cresce com ele e o leva junto
+                // em todo arranjo (preso à direita no FM27, em escala na PelriTec).
                 cadeado = new VisualElement { name = "cadeado-dos-botoes", pickingMode = PickingMode.Position };
-                cadeado.style.position = Position.Absolute;
-                // Logo à direita da fileira, centrado na altura dela.
-                cadeado.style.left = new Length(100, LengthUnit.Percent);
-                cadeado.style.top = new Length(50, LengthUnit.Percent);
                 cadeado.style.marginLeft = 6;
-                cadeado.style.marginTop = -AlturaDoCadeado / 2;
                 cadeado.style.width = LarguraDoCadeado;
                 cadeado.style.height = AlturaDoCadeado;
                 cadeado.generateVisualContent = DelegateSupport.ConvertDelegate<Il2CppSystem.Action<MeshGenerationContext>>(
                     (Action<MeshGenerationContext>)Desenhar);
                 dica = new TextElement { pickingMode = PickingMode.Ignore };
                 dica.style.position = Position.Absolute;
-                dica.style.left = 0;
+                // Presa à direita do cadeado, a dica corre para baixo dos botões.
+                dica.style.right = 0;
                 dica.style.top = new Length(100, LengthUnit.Percent);
                 dica.style.marginTop = 4;
                 dica.style.fontSize = 11;

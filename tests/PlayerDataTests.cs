@@ -205,7 +205,7 @@ public class PlayerDataTests : IDisposable
     }
 
     [Fact]
-    public void DecodificadorGuardaSoOJpegMaisNovoEReusaAteTresBuffers()
+    public void DecodificadorGuardaSoOJpegMaisNovoEReusaOsBuffers()
     {
         using var imagens = new DecodificadorDeQuadros();
         Assert.True(SpinWait.SpinUntil(() => imagens.SemWic, 5000));
@@ -217,7 +217,8 @@ public class PlayerDataTests : IDisposable
         Assert.Null(imagens.PegarJpeg(out sequencia));
         Assert.Equal(-1, sequencia);
         var livres = (Stack<byte[]>)typeof(DecodificadorDeQuadros).GetField("jpegsLivres", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(imagens)!;
-        Assert.Equal(3, livres.Count);
+        // Cada JPEG trocado devolve o seu buffer, e o próximo o reusa: seis JPEGs, dois buffers.
+        Assert.Equal(2, livres.Count);
         imagens.NovoJpeg(Encoding.ASCII.GetBytes(Jpeg));
         imagens.Esquecer();
         Assert.Null(imagens.PegarJpeg(out _));
