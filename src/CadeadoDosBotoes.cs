@@ -84,14 +84,14 @@ namespace FMActionLink.Cadeado
         }
 
         /// <summary>
-        /// Um quadro com os botões na tela: mostra o cadeado ao lado do primeiro, trata o clique nele
+        /// Um quadro com os botões na tela: mostra o cadeado na fileira do primeiro, trata o clique nele
         /// e o arrasto, e põe cada botão na posição guardada para a tela e a skin.
         /// </summary>
         public void Passo(string tela, string skin, List<(string, VisualElement)> botoes, TextElement texto)
         {
-            SkinCarregada = skin;
             var primeiro = botoes.Count > 0 ? botoes[0].Item2 : null;
             if (primeiro?.panel == null) { Esconder(); return; }
+            SkinCarregada = skin;
             Mostrar(primeiro.hierarchy.parent);
             var mouse = Mouse.current;
             var ponto = mouse == null ? Vector2.zero : PontoDoMouse(mouse, primeiro.panel);
