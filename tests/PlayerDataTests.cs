@@ -92,7 +92,7 @@ public class PlayerDataTests : IDisposable
             catch (WebSocketException) { }
         }
 
-        public JsonElement[] De(string metodo) => Pedidos.Where(p => p.Metodo == metodo).Select(p => p.Params).ToArray();
+        public JsonElement[] De(string m) => Pedidos.Where(p => p.Metodo == m).Select(p => p.Params).ToArray();
 
         public void Dispose() => http.Close();
     }
@@ -134,10 +134,10 @@ public class PlayerDataTests : IDisposable
         var acoes = Caixa(caixa, "acoes", 1600, 110, 200, 40);
         acoes.hierarchy.Add(new Label("Actions"));
         var abas = Caixa(linha, "TabButtons", 300, 160, 400, 40);
-        for (var i = 0; i < 2; i++)
+        foreach (var i in new[] { 0, 1 })
         {
             var botao = Caixa(Caixa(abas, "aba" + i, 300 + i * 100, 160, 100, 40), "botao" + i, 300 + i * 100, 160, 100, 40);
-            botao.AddToClassList("navigation-tab-default-default--active-" + (i == 0 ? "true" : "false"));
+            botao.AddToClassList("navigation-tab-default-default--active-" + (i == 0));
             botao.hierarchy.Add(new Label("Aba " + i));
         }
         var conteudo = Caixa(corpo, "conteudo", 0, 200, 1920, 880);
