@@ -28,7 +28,7 @@ public sealed class Jogo
             var pessoa = (PersonReference)valor.Value;
             var uid = GameWorld.UidAtIndex(pessoa.Index);
             Console.WriteLine($"[host] jogo: Open({nome}, {parametro}, pessoa {pessoa.Index}) -> uid {uid}");
-            if (uid is { } u) AbrirPerfil(u, layoutAtual, "both", "");
+            if (uid is { } u) AbrirPerfil(u, layoutAtual, "both");
         };
         Host.Place(Host.Document.rootVisualElement, new Rect(0, 0, Screen.width, Screen.height));
     }
@@ -44,7 +44,7 @@ public sealed class Jogo
             case "quit": return false;
             case "help":
                 Console.WriteLine("[host] save ID YYYY-MM-DD | date YYYY-MM-DD | unload | people UID... | lang CODE [ACTIONS-WORD] | version V\n" +
-                                  "[host] profile UID [plain|banner|sidemenus|custom|staff] [key|text|both] [mrtini] | close\n" +
+                                  "[host] profile UID [plain|banner|sidemenus|custom|staff] [key|text|both] | close\n" +
                                   "[host] mouse X Y|NAME | click [X Y|NAME] | down | up | drag NAME|X Y TO-X TO-Y | scroll DY | esc\n" +
                                   "[host] wait SECONDS | tree [NAME] | shot FILE | repaints | quit");
                 break;
@@ -61,7 +61,7 @@ public sealed class Jogo
                 break;
             case "version": Application.version = p[1]; break;
             case "profile":
-                AbrirPerfil(uint.Parse(p[1]), Arg(2, layoutAtual), Arg(3, "both"), Arg(4, ""));
+                AbrirPerfil(uint.Parse(p[1]), Arg(2, layoutAtual), Arg(3, "both"));
                 break;
             case "close": FecharTela(); break;
             case "mouse": Host.MouseTo(Ponto(p, 1)); Host.Frame(); break;
@@ -117,23 +117,24 @@ public sealed class Jogo
     /// with portrait, name and "ID:" text, the profile tabs, the actions box with its Actions
     /// button, and the body.
     /// </summary>
-    private void AbrirPerfil(uint uid, string layout, string id, string skin)
+    private void AbrirPerfil(uint uid, string layout, string id)
     {
         FecharTela();
         layoutAtual = layout;
         string acoes = new TranslationID(15530, "Actions").TranslatedString;
         tela = Caixa("PlayerProfileScreen", new Rect(0, 0, 1920, 1080));
-        var cabecalho = Caixa(layout == "banner" ? "report-player-banner-main" : layout == "staff" ? "report-non-player-header" : "ReportHeader", new Rect(0, 60, 1920, 200));
+        // The banner header (also under the custom header) holds the actions box higher up, so
+        // the Player Data button hanging under it stays inside the header.
+        var banner = layout is "banner" or "custom";
+        var cabecalho = Caixa(banner ? "report-player-banner-main" : layout == "staff" ? "report-non-player-header" : "ReportHeader", new Rect(0, 60, 1920, 200));
         tela.Add(cabecalho);
-        if (layout is "banner" or "staff") { var h = Caixa("ReportHeader", new Rect(0, 60, 1920, 200)); cabecalho.Add(h); cabecalho = h; }
         if (id is "key" or "both")
             cabecalho.Add(new SI.UI.Image { name = "portrait", m_imageAddressableID = $"person/{uid}", HostBox = new Rect(20, 80, 120, 120) });
         var nome = new Label($"Player {uid}") { name = "player-name", HostBox = new Rect(160, 80, 400, 30) };
         cabecalho.Add(nome);
         if (id is "text" or "both") cabecalho.Add(new Label($"ID: {uid}") { name = "player-id", HostBox = new Rect(160, 115, 200, 20) });
-        if (skin == "mrtini") cabecalho.AddToClassList("mrtini");
 
-        var abas = Caixa("TabButtons", new Rect(160, 210, 700, 40));
+        var abas = Caixa("TabButtons", new Rect(160, banner ? 150 : 210, 700, 40));
         abas.style.flexDirection = FlexDirection.Row;
         foreach (var (t, i) in new[] { "Profile", "Contract", "Transfer", "Stats" }.Select((t, i) => (t, i)))
         {
@@ -149,7 +150,7 @@ public sealed class Jogo
         }
         cabecalho.Add(abas);
 
-        var caixaDeAcoes = Caixa("FrameActions", new Rect(1500, 210, 380, 40));
+        var caixaDeAcoes = Caixa("FrameActions", new Rect(1500, banner ? 150 : 210, 380, 40));
         var botaoAcoes = new VisualElement { name = "ActionsButton", pickingMode = PickingMode.Position };
         botaoAcoes.SheetStyle["width"] = 110f;
         botaoAcoes.SheetStyle["height"] = 40f;
@@ -163,11 +164,15 @@ public sealed class Jogo
             caixaDeAcoes.HostBox = new Rect(900, 210, 120, 40);
             cabecalho.Add(Caixa("header-training-dropdowns", new Rect(1500, 210, 380, 40)));
         }
+        var corpo = Caixa("ReportBody", new Rect(0, 260, 1920, 820));
+        corpo.Add(new Label($"attributes of player {uid}") { name = "body-text", HostBox = new Rect(40, 300, 600, 30) });
+        corpo.Add(Caixa("body-card", new Rect(40, 350, 900, 600)));
+        tela.Add(corpo);
         if (layout == "custom")
         {
-            // The skin's own header over the game's: pf-kopf > pf-lage > pf-knopf (the Actions
-            // ribbon) and the status seals.
-            var perfil = Caixa("heft-profil", new Rect(0, 60, 1920, 200));
+            // The skin's own profile over the game's: its header pf-kopf > pf-lage > pf-knopf (the
+            // Actions ribbon) and the status seals, and its body below.
+            var perfil = Caixa("heft-profil", new Rect(0, 60, 1920, 1020));
             var kopf = Caixa("kopf", new Rect(0, 60, 1920, 200), "pf-kopf");
             var lage = Caixa("lage", new Rect(0, 200, 1920, 50), "pf-lage");
             var knopf = Caixa("knopf", new Rect(1300, 205, 120, 40), "pf-knopf");
@@ -180,16 +185,13 @@ public sealed class Jogo
             lage.Add(selos);
             kopf.Add(lage);
             perfil.Add(kopf);
+            perfil.Add(Caixa("pf-body", new Rect(0, 260, 1920, 820)));
             tela.Add(perfil);
         }
-        var corpo = Caixa("ReportBody", new Rect(0, 260, 1920, 820));
-        corpo.Add(new Label($"attributes of player {uid}") { name = "body-text", HostBox = new Rect(40, 300, 600, 30) });
-        corpo.Add(Caixa("body-card", new Rect(40, 350, 900, 600)));
-        tela.Add(corpo);
         Host.Document.rootVisualElement.Add(tela);
         Host.Layout();
         painéis.RaisePanelReady(new Panel { ID = new PanelID("PlayerReport") });
-        Console.WriteLine($"[host] tela do jogador {uid} ({layout}, id por {id}{(skin.Length > 0 ? ", skin " + skin : "")})");
+        Console.WriteLine($"[host] tela do jogador {uid} ({layout}, id por {id})");
     }
 
     private static VisualElement Caixa(string nome, Rect caixa, string classe = null)

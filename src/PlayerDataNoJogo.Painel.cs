@@ -26,8 +26,9 @@ internal static partial class PlayerDataNoJogo
         var cabecalho = Cabecalho();
         var corpo = cabecalho?.hierarchy.parent;
         if (corpo?.panel == null) return;
+        // The same area AreaDoCorpo measures: from the header's bottom to the body's, at least 50 px.
         var topo = cabecalho!.worldBound.yMax - corpo.worldBound.yMin;
-        if (float.IsNaN(topo)) return;
+        if (float.IsNaN(topo) || !(corpo.worldBound.yMax - cabecalho.worldBound.yMax >= 50f)) return;
         // Um painel solto (o jogo refez o corpo) ou noutro corpo sai, devolvendo o que escondeu.
         if (painel != null && (painel.panel == null || painel.hierarchy.parent?.Pointer != corpo.Pointer)) RemoverPainel();
         if (painel == null) CriarPainel(corpo, cabecalho, topo);

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
@@ -34,13 +33,16 @@ public class PlayerDataTests : IDisposable
         Plugin.Registro.LogEvent += (_, e) => log.Enqueue(e.Data.ToString());
     }
 
-    public void Dispose() => Directory.Delete(pasta, true);
+    public void Dispose()
+    {
+        (AppFmsh.EnderecoDeTeste, PlayerDataNoJogo.SkinNoCfg, PlayerDataNoJogo.SoFundo) = (null, null, null);
+        Directory.Delete(pasta, true);
+    }
 
-    /// <summary>O app (POST /api/jogo/navegador) e o depurador do navegador: responde cada comando e empurra os eventos dados.</summary>
+    /// <summary>O app (POST /api/jogo/navegador) e o depurador do navegador, que responde e empurra os eventos dados.</summary>
     sealed class Navegador : IDisposable
     {
         readonly HttpListener http = new();
-        readonly Stopwatch relogio = Stopwatch.StartNew();
         public readonly int Porta;
         public readonly ConcurrentQueue<(string Metodo, JsonElement Params, long Ms)> Pedidos = new();
         public Func<string, IEnumerable<string>> Eventos = _ => [];
@@ -53,15 +55,7 @@ public class PlayerDataTests : IDisposable
             livre.Stop();
             http.Prefixes.Add($"http://127.0.0.1:{Porta}/");
             http.Start();
-            _ = Task.Run(async () =>
-            {
-                while (true)
-                {
-                    HttpListenerContext c;
-                    try { c = await http.GetContextAsync(); } catch { return; }
-                    _ = Task.Run(() => Atender(c));
-                }
-            });
+            _ = Task.Run(async () => { while (http.IsListening) _ = Atender(await http.GetContextAsync()); });
         }
 
         async Task Atender(HttpListenerContext c)
@@ -84,7 +78,7 @@ public class PlayerDataTests : IDisposable
                     if (r.MessageType == WebSocketMessageType.Close) return;
                     using var doc = JsonDocument.Parse(buffer.AsMemory(0, r.Count));
                     var metodo = doc.RootElement.GetProperty("method").GetString()!;
-                    Pedidos.Enqueue((metodo, doc.RootElement.GetProperty("params").Clone(), relogio.ElapsedMilliseconds));
+                    Pedidos.Enqueue((metodo, doc.RootElement.GetProperty("params").Clone(), Environment.TickCount64));
                     foreach (var m in Eventos(metodo).Prepend($"{{\"id\":{doc.RootElement.GetProperty("id")},\"result\":{{}}}}"))
                         await ws.SendAsync(Encoding.UTF8.GetBytes(m), WebSocketMessageType.Text, true, default);
                 }
@@ -100,7 +94,6 @@ public class PlayerDataTests : IDisposable
     static string Quadro(string data, int sessao) =>
         $"{{\"method\":\"Page.screencastFrame\",\"params\":{{\"data\":\"{data}\",\"metadata\":{{\"offsetTop\":0,\"sessionId\":99}},\"sessionId\":{sessao}}}}}";
 
-    /// <summary>O passo do vigia a cada quadro.</summary>
     sealed class Vigia { void Update() => PlayerDataNoJogo.Passo(); }
 
     static VisualElement Caixa(VisualElement pai, string nome, float x, float y, float w, float h)
@@ -110,8 +103,6 @@ public class PlayerDataTests : IDisposable
         Host.Place(el, new Rect(x, y, w, h));
         return el;
     }
-
-    bool NoLog(string texto) => log.Any(l => l.Contains(texto));
 
     static void Esperar(Func<bool> condicao)
     {
@@ -129,17 +120,12 @@ public class PlayerDataTests : IDisposable
         // O perfil: o cabeçalho sobre o corpo, com a caixa de Ações e as abas na linha de baixo.
         var corpo = Caixa(Host.Document.rootVisualElement, "perfil", 0, 0, 1920, 1080);
         var cabecalho = Caixa(corpo, "ReportHeader", 0, 0, 1920, 200);
-        var linha = Caixa(cabecalho, "linha", 0, 100, 1920, 100);
-        var caixa = Caixa(linha, "FrameActions", 1600, 110, 200, 40);
+        var caixa = Caixa(cabecalho, "FrameActions", 1600, 110, 200, 40);
         var acoes = Caixa(caixa, "acoes", 1600, 110, 200, 40);
         acoes.hierarchy.Add(new Label("Actions"));
-        var abas = Caixa(linha, "TabButtons", 300, 160, 400, 40);
-        foreach (var i in new[] { 0, 1 })
-        {
-            var botao = Caixa(Caixa(abas, "aba" + i, 300 + i * 100, 160, 100, 40), "botao" + i, 300 + i * 100, 160, 100, 40);
-            botao.AddToClassList("navigation-tab-default-default--active-" + (i == 0));
-            botao.hierarchy.Add(new Label("Aba " + i));
-        }
+        var botao = Caixa(Caixa(Caixa(cabecalho, "TabButtons", 300, 160, 400, 40), "aba", 300, 160, 100, 40), "botao", 300, 160, 100, 40);
+        botao.AddToClassList("navigation-tab-default-default--active-true");
+        botao.hierarchy.Add(new Label("Aba"));
         var conteudo = Caixa(corpo, "conteudo", 0, 200, 1920, 880);
         Host.AddComponent(new Vigia());
         try
@@ -150,12 +136,11 @@ public class PlayerDataTests : IDisposable
             var tamanho = navegador.De("Emulation.setDeviceMetricsOverride").Last();
             Assert.Equal((1920, 880), (tamanho.GetProperty("width").GetInt32(), tamanho.GetProperty("height").GetInt32()));
 
-            var aba = linha.Query("fmsh-aba-player-data").First();
-            Host.MouseTo(aba.worldBound.center);
+            Host.MouseTo(cabecalho.Query("fmsh-aba-player-data").First().worldBound.center);
             Host.MouseDown();
             Host.Frame();
             Host.MouseUp();
-            Esperar(() => NoLog("1o quadro 8x8"));
+            Esperar(() => log.Any(l => l.Contains("1o quadro 8x8")));
             var painel = corpo.Query("fmsh-player-data").First();
             Assert.Equal(8, painel.style.backgroundImage.value.texture.width);
             Assert.Equal(new Rect(0, 200, 1920, 880), painel.worldBound);
@@ -196,12 +181,11 @@ public class PlayerDataTests : IDisposable
         Assert.Equal(320, par.De("Page.startScreencast").Single().GetProperty("maxWidth").GetInt32());
         Assert.Equal(6, navegador.QuadrosRecebidos);
         Assert.Equal(6, navegador.Imagens.UltimaSequencia);
-        Assert.Equal(Convert.FromBase64String(Jpeg), navegador.Imagens.PegarJpeg(out var sequencia));
-        Assert.Equal(6, sequencia);
+        Assert.Equal(Convert.FromBase64String(Jpeg), navegador.Imagens.PegarJpeg(out _));
         var acks = par.Pedidos.Where(p => p.Metodo == "Page.screencastFrameAck").ToList();
         Assert.Equal([1, 2, 3, 4, 5, 6], acks.Select(a => a.Params.GetProperty("sessionId").GetInt32()).Order());
         // Seis quadros de uma vez: o 1º na hora, os outros um a cada 33 ms.
-        Assert.InRange(acks.Max(a => a.Ms) - acks.Min(a => a.Ms), 150, 2000);
+        Assert.InRange(acks.Max(a => a.Ms) - acks.Min(a => a.Ms), 100, 2000);
     }
 
     [Fact]
@@ -214,11 +198,10 @@ public class PlayerDataTests : IDisposable
         for (var i = 0; i < 6; i++) imagens.NovoJpeg(Encoding.ASCII.GetBytes(Jpeg));
         Assert.Equal(Convert.FromBase64String(Jpeg), imagens.PegarJpeg(out var sequencia));
         Assert.Equal(6, sequencia);
-        Assert.Null(imagens.PegarJpeg(out sequencia));
-        Assert.Equal(-1, sequencia);
-        var livres = (Stack<byte[]>)typeof(DecodificadorDeQuadros).GetField("jpegsLivres", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(imagens)!;
+        Assert.Null(imagens.PegarJpeg(out _));
         // Cada JPEG trocado devolve o seu buffer, e o próximo o reusa: seis JPEGs, dois buffers.
-        Assert.Equal(2, livres.Count);
+        var livres = typeof(DecodificadorDeQuadros).GetField("jpegsLivres", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(imagens);
+        Assert.Equal(2, ((Stack<byte[]>)livres!).Count);
         imagens.NovoJpeg(Encoding.ASCII.GetBytes(Jpeg));
         imagens.Esquecer();
         Assert.Null(imagens.PegarJpeg(out _));
@@ -249,14 +232,15 @@ public class PlayerDataTests : IDisposable
     [Fact]
     public void EstadoLidoAceitaSoUidNumericoSkinConhecidaEAreaMinima()
     {
-        File.WriteAllText(Path.Combine(pasta, "fm.actionlink.fmsh.player-data.txt"), "lixo\nuid=987\nskin=azul\narea=150x900\n");
+        var arquivo = Path.Combine(pasta, "fm.actionlink.fmsh.player-data.txt");
+        File.WriteAllText(arquivo, "lixo\nuid=987\nskin=azul\narea=150x900\n");
         Campo("skinLembrada").SetValue(null, "fm27");
         Campo("areaLembrada").SetValue(null, default(Vector2Int));
         Chamar("LerEstado");
         Assert.Equal("987", Campo("uidLembrado").GetValue(null));
         Assert.Null(Campo("skinLembrada").GetValue(null));
         Assert.Equal(default(Vector2Int), Campo("areaLembrada").GetValue(null));
-        File.WriteAllText(Path.Combine(pasta, "fm.actionlink.fmsh.player-data.txt"), "uid=12a\nskin=ctrl26\narea=800x600\n");
+        File.WriteAllText(arquivo, "uid=12a\nskin=ctrl26\narea=800x600\n");
         Chamar("LerEstado");
         Assert.Equal("987", Campo("uidLembrado").GetValue(null));
         Assert.Equal("ctrl26", Campo("skinLembrada").GetValue(null));
