@@ -42,20 +42,14 @@ public class PlayerDataTests : IDisposable
     /// <summary>O app (POST /api/jogo/navegador) e o depurador do navegador, que responde e empurra os eventos dados.</summary>
     sealed class Navegador : IDisposable
     {
-        readonly HttpListener http = new();
+        readonly HttpListener http;
         public readonly int Porta;
         public readonly ConcurrentQueue<(string Metodo, JsonElement Params, long Ms)> Pedidos = new();
         public Func<string, IEnumerable<string>> Eventos = _ => [];
 
         public Navegador()
         {
-            var livre = new TcpListener(IPAddress.Loopback, 0);
-            livre.Start();
-            Porta = ((IPEndPoint)livre.LocalEndpoint).Port;
-            livre.Stop();
-            http.Prefixes.Add($"http://127.0.0.1:{Porta}/");
-            http.Start();
-            _ = Task.Run(async () => { while (http.IsListening) _ = Atender(await http.GetContextAsync()); });
+            http = PluginHost.Ouvir(Atender, out Porta);
         }
 
         async Task Atender(HttpListenerContext c)

@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -68,6 +69,28 @@ public sealed class PluginHost : IDisposable
         });
         Esperar(() => tarefa.IsCompleted);
         return tarefa.Result;
+    }
+
+    /// <summary>An HTTP listener on a free loopback port; each request goes to atender.</summary>
+    public static HttpListener Ouvir(Func<HttpListenerContext, Task> atender, out int porta)
+    {
+        var livre = new TcpListener(IPAddress.Loopback, 0);
+        livre.Start();
+        porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+        livre.Stop();
+        var http = new HttpListener();
+        http.Prefixes.Add($"http://127.0.0.1:{porta}/");
+        http.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                HttpListenerContext c;
+                try { c = await http.GetContextAsync(); } catch { return; }
+                _ = atender(c);
+            }
+        });
+        return http;
     }
 
     private static void Saindo(bool valor) =>

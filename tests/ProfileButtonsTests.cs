@@ -13,27 +13,18 @@ public class ProfileButtonsTests
     {
         public readonly int Porta;
         public readonly BlockingCollection<string> Pedidos = new();
-        private readonly HttpListener ouvinte = new();
+        private readonly HttpListener ouvinte;
 
         public App()
         {
-            var livre = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            livre.Start();
-            Porta = ((IPEndPoint)livre.LocalEndpoint).Port;
-            livre.Stop();
-            ouvinte.Prefixes.Add($"http://127.0.0.1:{Porta}/");
-            ouvinte.Start();
-            Task.Run(async () =>
+            ouvinte = PluginHost.Ouvir(c =>
             {
-                while (ouvinte.IsListening)
-                {
-                    var c = await ouvinte.GetContextAsync();
-                    var rota = c.Request.Url!.PathAndQuery;
-                    if (rota.StartsWith("/api/jogo/abrir-jogador")) Pedidos.Add(rota);
-                    c.Response.StatusCode = rota.StartsWith("/api/jogo/abrir-jogador") ? 200 : 404;
-                    c.Response.Close();
-                }
-            });
+                var rota = c.Request.Url!.PathAndQuery;
+                if (rota.StartsWith("/api/jogo/abrir-jogador")) Pedidos.Add(rota);
+                c.Response.StatusCode = rota.StartsWith("/api/jogo/abrir-jogador") ? 200 : 404;
+                c.Response.Close();
+                return Task.CompletedTask;
+            }, out Porta);
         }
 
         public void Dispose() => ouvinte.Close();

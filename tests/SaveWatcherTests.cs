@@ -12,31 +12,23 @@ public class SaveWatcherTests
     /// <summary>O app de mentira: responde /api/status e POST /api/jogo/conectar; corpo null dá 404.</summary>
     sealed class AppDeMentira : IDisposable
     {
-        readonly HttpListener http = new();
-        public int Porta { get; } = PortaLivre();
+        readonly HttpListener http;
+        public readonly int Porta;
 
         public AppDeMentira(string status, string conectar)
         {
-            http.Prefixes.Add($"http://127.0.0.1:{Porta}/");
-            http.Start();
-            _ = Task.Run(async () =>
+            http = PluginHost.Ouvir(async c =>
             {
-                while (true)
+                var corpo = c.Request.Url!.AbsolutePath switch
                 {
-                    HttpListenerContext c;
-                    try { c = await http.GetContextAsync(); } catch { return; }
-                    var corpo = c.Request.Url!.AbsolutePath switch
-                    {
-                        "/api/status" => status,
-                        "/api/jogo/conectar" when c.Request.HttpMethod == "POST" => conectar,
-                        _ => null,
-                    };
-                    c.Response.StatusCode = corpo is null ? 404 : 200;
-                    var bytes = Encoding.UTF8.GetBytes(corpo ?? "");
-                    await c.Response.OutputStream.WriteAsync(bytes);
-                    c.Response.Close();
-                }
-            });
+                    "/api/status" => status,
+                    "/api/jogo/conectar" when c.Request.HttpMethod == "POST" => conectar,
+                    _ => null,
+                };
+                c.Response.StatusCode = corpo is null ? 404 : 200;
+                await c.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(corpo ?? ""));
+                c.Response.Close();
+            }, out Porta);
         }
 
         public void Dispose() => http.Close();

@@ -19,7 +19,7 @@ public sealed class UpdaterTests : IDisposable
 
     private readonly string pasta = Directory.CreateTempSubdirectory("updater-").FullName;
     private readonly string alvo;
-    private readonly HttpListener ouvinte = new();
+    private readonly HttpListener ouvinte;
     private readonly List<string> pedidos = new();
     private readonly Dictionary<string, byte[]> arquivos = new();
     private readonly List<object> avisos = new();
@@ -29,37 +29,28 @@ public sealed class UpdaterTests : IDisposable
     {
         alvo = Path.Combine(pasta, "Plugin.dll");
         File.WriteAllBytes(alvo, Velho);
-        var livre = new TcpListener(IPAddress.Loopback, 0);
-        livre.Start();
-        endereco = $"http://127.0.0.1:{((IPEndPoint)livre.LocalEndpoint).Port}/";
-        livre.Stop();
-        ouvinte.Prefixes.Add(endereco);
-        ouvinte.Start();
-        _ = Task.Run(Servir);
+        ouvinte = PluginHost.Ouvir(Servir, out var porta);
+        endereco = $"http://127.0.0.1:{porta}/";
     }
 
-    private async Task Servir()
+    private Task Servir(HttpListenerContext c)
     {
-        while (true)
+        var caminho = c.Request.Url!.AbsolutePath;
+        lock (pedidos) pedidos.Add(caminho);
+        if (!arquivos.TryGetValue(caminho, out var corpo))
+            c.Response.StatusCode = 404;
+        else if (corpo == null)
         {
-            HttpListenerContext c;
-            try { c = await ouvinte.GetContextAsync(); } catch { return; }
-            var caminho = c.Request.Url!.AbsolutePath;
-            lock (pedidos) pedidos.Add(caminho);
-            if (!arquivos.TryGetValue(caminho, out var corpo))
-                c.Response.StatusCode = 404;
-            else if (corpo == null)
-            {
-                // A download cut short: fewer bytes than announced, then the connection drops.
-                c.Response.ContentLength64 = 1000;
-                c.Response.OutputStream.Write(Novo);
-                c.Response.Abort();
-                continue;
-            }
-            else
-                c.Response.OutputStream.Write(corpo);
-            c.Response.Close();
+            // A download cut short: fewer bytes than announced, then the connection drops.
+            c.Response.ContentLength64 = 1000;
+            c.Response.OutputStream.Write(Novo);
+            c.Response.Abort();
+            return Task.CompletedTask;
         }
+        else
+            c.Response.OutputStream.Write(corpo);
+        c.Response.Close();
+        return Task.CompletedTask;
     }
 
     public void Dispose()

@@ -39,7 +39,6 @@ namespace UnityEngine
     {
         public Behaviour() { }
         public Behaviour(IntPtr pointer) : base(pointer) { }
-        public bool enabled { get; set; } = true;
     }
 
     public class MonoBehaviour : Behaviour
@@ -54,10 +53,8 @@ namespace UnityEngine
         internal static float frameTime;
         public static float unscaledTime => frameTime;
         public static float time => frameTime;
-        public static float realtimeSinceStartup => (float)Relogio.Elapsed.TotalSeconds;
         public static int frameCount { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static float deltaTime => unscaledDeltaTime;
     }
 
     public static class Application
@@ -77,13 +74,9 @@ namespace UnityEngine
     {
         public const float PI = MathF.PI;
         public const float Deg2Rad = MathF.PI / 180f;
-        public const float Rad2Deg = 180f / MathF.PI;
         public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
-        public static int FloorToInt(float f) => (int)MathF.Floor(f);
-        public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
         public static float Round(float f) => MathF.Round(f, MidpointRounding.ToEven);
         public static float Floor(float f) => MathF.Floor(f);
-        public static float Ceil(float f) => MathF.Ceiling(f);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);
@@ -101,8 +94,6 @@ namespace UnityEngine
         public static float Sqrt(float f) => MathF.Sqrt(f);
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static float InverseLerp(float a, float b, float v) => a != b ? Clamp01((v - a) / (b - a)) : 0f;
-        public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1E-06f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8f);
     }
 
     public struct Vector2 : IEquatable<Vector2>
@@ -168,7 +159,6 @@ namespace UnityEngine
         public static Rect zero => new(0, 0, 0, 0);
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new(xmin, ymin, xmax - xmin, ymax - ymin);
         public bool Contains(Vector2 p) => p.x >= xMin && p.x < xMax && p.y >= yMin && p.y < yMax;
-        public bool Overlaps(Rect o) => o.xMax > xMin && o.xMin < xMax && o.yMax > yMin && o.yMin < yMax;
         public static bool operator ==(Rect a, Rect b) => a.x == b.x && a.y == b.y && a.width == b.width && a.height == b.height;
         public static bool operator !=(Rect a, Rect b) => !(a == b);
         public bool Equals(Rect o) => this == o;
@@ -202,7 +192,6 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public Color(float r, float g, float b) : this(r, g, b, 1f) { }
         public static Color white => new(1, 1, 1, 1);
-        public static Color black => new(0, 0, 0, 1);
         public static Color clear => new(0, 0, 0, 0);
         public static Color Lerp(Color x, Color y, float t)
         {
@@ -241,27 +230,11 @@ namespace UnityEngine
             cores = colorKeys;
             alfas = alphaKeys;
         }
-
-        public Color Evaluate(float time)
-        {
-            Color cor = Interpolar(cores.Select(k => (k.time, k.color)).ToArray(), time, Color.Lerp);
-            float alfa = Interpolar(alfas.Select(k => (k.time, k.alpha)).ToArray(), time, Mathf.Lerp);
-            return new Color(cor.r, cor.g, cor.b, alfa);
-        }
-
-        private static T Interpolar<T>((float t, T v)[] chaves, float t, Func<T, T, float, T> lerp)
-        {
-            if (t <= chaves[0].t) return chaves[0].v;
-            for (int i = 1; i < chaves.Length; i++)
-                if (t <= chaves[i].t) return lerp(chaves[i - 1].v, chaves[i].v, (t - chaves[i - 1].t) / Math.Max(1e-6f, chaves[i].t - chaves[i - 1].t));
-            return chaves[^1].v;
-        }
     }
 
     public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, BGRA32 = 14 }
     public enum FilterMode { Point, Bilinear, Trilinear }
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
 
     public class Texture : Object

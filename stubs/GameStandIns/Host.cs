@@ -28,8 +28,6 @@ namespace GameStandIns
         /// <summary>The game's main UI document, created on first use.</summary>
         public static UIDocument Document => documento ??= new UIDocument { name = "GameUI" };
 
-        public static IReadOnlyList<object> Components => componentes;
-
         public static void AddComponent(object component) => componentes.Add(component);
 
         /// <summary>Lays out every document's tree now, as the engine does between frames.</summary>

@@ -49,7 +49,6 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get; set; } = new();
         public ButtonControl leftButton { get; } = new();
         public ButtonControl rightButton { get; } = new();
-        public ButtonControl middleButton { get; } = new();
         public Vector2Control scroll { get; } = new();
     }
 

@@ -59,12 +59,9 @@ namespace BepInEx.Logging
             LogEvent?.Invoke(this, args);
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -206,8 +203,6 @@ namespace BepInEx.Unity.IL2CPP
         }
 
         public abstract void Load();
-
-        public virtual bool Unload() => false;
 
         /// <summary>Creates the component and hands it to the frame driver, which calls its Update every frame.</summary>
         public T AddComponent<T>() where T : Il2CppObjectBase

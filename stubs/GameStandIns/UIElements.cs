@@ -57,7 +57,6 @@ namespace UnityEngine.UIElements
 
     public class Focusable : CallbackEventHandler
     {
-        public bool focusable { get; set; }
     }
 
     public class VisualElement : Focusable
@@ -111,7 +110,6 @@ namespace UnityEngine.UIElements
         public VisualElement() { estilo = new InlineStyle(this); }
 
         public string name { get; set; }
-        public string viewDataKey { get; set; }
         public Il2CppSystem.Object userData { get; set; }
         public PickingMode pickingMode { get; set; }
         public PseudoStates pseudoStates { get; set; }
@@ -168,13 +166,9 @@ namespace UnityEngine.UIElements
             }
         }
 
-        public Rect localBound => layoutLocal;
-
         public void AddToClassList(string className) { if (!classes.Contains(className)) classes.Add(className); }
         public void RemoveFromClassList(string className) => classes.Remove(className);
         public bool ClassListContains(string cls) => classes.Contains(cls);
-        public void EnableInClassList(string className, bool enable) { if (enable) AddToClassList(className); else RemoveFromClassList(className); }
-        public void ClearClassList() => classes.Clear();
 
         public Il2CppSystem.Collections.Generic.IEnumerable<string> GetClasses() => new Il2CppSystem.Collections.Generic.List<string>(classes);
 
@@ -201,7 +195,6 @@ namespace UnityEngine.UIElements
     public class TextElement : VisualElement
     {
         public virtual string text { get; set; } = "";
-        public bool enableRichText { get; set; } = true;
         internal override string TextoParaMedir => text;
     }
 
@@ -292,7 +285,6 @@ namespace UnityEngine.UIElements
         float borderBottomLeftRadius { get; }
         float borderBottomRightRadius { get; }
         FontDefinition unityFontDefinition { get; }
-        Translate translate { get; }
     }
 
     /// <summary>The resolved style: the inline value, else the style sheet's, else the element's default.</summary>
@@ -345,11 +337,9 @@ namespace UnityEngine.UIElements
         public float borderBottomLeftRadius => Ler(el, "borderBottomLeftRadius", 0f);
         public float borderBottomRightRadius => Ler(el, "borderBottomRightRadius", 0f);
         public FontDefinition unityFontDefinition => Ler(el, "unityFontDefinition", default(FontDefinition));
-        public Translate translate => Ler(el, "translate", default(Translate));
     }
 
     public enum LineCap { Butt, Round }
-    public enum LineJoin { Miter, Bevel, Round }
     public enum FillRule { NonZero, OddEven }
 
     /// <summary>Records the paths it is given; nothing is rasterised.</summary>
@@ -359,7 +349,6 @@ namespace UnityEngine.UIElements
         public Color strokeColor { get; set; }
         public Color fillColor { get; set; }
         public LineCap lineCap { get; set; }
-        public LineJoin lineJoin { get; set; }
         public Gradient strokeGradient { get; set; }
         public int Strokes { get; private set; }
         public int Fills { get; private set; }

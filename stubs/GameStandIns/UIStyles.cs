@@ -220,7 +220,6 @@ namespace UnityEngine.UIElements
         StyleLength borderTopRightRadius { get; set; }
         StyleLength borderBottomLeftRadius { get; set; }
         StyleLength borderBottomRightRadius { get; set; }
-        StyleEnum<TextAnchor> unityTextAlign { get; set; }
         StyleScale scale { get; set; }
         StyleTranslate translate { get; set; }
         StyleTransformOrigin transformOrigin { get; set; }
@@ -289,7 +288,6 @@ namespace UnityEngine.UIElements
         public StyleLength borderTopRightRadius { get => Get<StyleLength>(nameof(borderTopRightRadius)); set => Set(nameof(borderTopRightRadius), value); }
         public StyleLength borderBottomLeftRadius { get => Get<StyleLength>(nameof(borderBottomLeftRadius)); set => Set(nameof(borderBottomLeftRadius), value); }
         public StyleLength borderBottomRightRadius { get => Get<StyleLength>(nameof(borderBottomRightRadius)); set => Set(nameof(borderBottomRightRadius), value); }
-        public StyleEnum<TextAnchor> unityTextAlign { get => Get<StyleEnum<TextAnchor>>(nameof(unityTextAlign)); set => Set(nameof(unityTextAlign), value); }
         public StyleScale scale { get => Get<StyleScale>(nameof(scale)); set => Set(nameof(scale), value); }
         public StyleTranslate translate { get => Get<StyleTranslate>(nameof(translate)); set => Set(nameof(translate), value); }
         public StyleTransformOrigin transformOrigin { get => Get<StyleTransformOrigin>(nameof(transformOrigin)); set => Set(nameof(transformOrigin), value); }
