@@ -77,8 +77,7 @@ namespace FMActionLink.Cadeado
         /// <summary>A dica no idioma do jogo: português para pt ou "Português", inglês no resto.</summary>
         public static string DoIdioma(string idioma)
         {
-            var codigo = (idioma ?? "").Trim().ToLowerInvariant();
-            return codigo.Split('-', '_', ' ')[0] == "pt" || codigo.Contains("portug")
+            return FMActionLink.FMSH.TextosDoVigia.Portugues(idioma)
                 ? "Arraste os botões para onde quiser; clique no cadeado para travar"
                 : "Drag the buttons where you want them; click the padlock to lock";
         }

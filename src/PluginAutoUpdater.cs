@@ -143,9 +143,8 @@ namespace FMActionLink.Updater
         /// </summary>
         public static string RestartNotice(string idioma, bool duasLinhas)
         {
-            // pt-BR, pt_PT and "Português" count as Portuguese; null and the rest as English.
-            var codigo = (idioma ?? "").Trim().ToLowerInvariant();
-            bool pt = codigo.Split('-', '_', ' ')[0] == "pt" || codigo.Contains("portug");
+            // The watcher's rule: pt-BR, pt_PT and "Português" count as Portuguese; null and the rest as English.
+            bool pt = FMActionLink.FMSH.TextosDoVigia.Portugues(idioma);
             var separador = duasLinhas ? "\n" : " ";
             return pt
                 ? $"Versão {InstalledPendingRestart} instalada.{separador}Reinicie o jogo para usar."

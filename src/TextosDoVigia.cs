@@ -9,7 +9,7 @@ namespace FMActionLink.FMSH;
 /// </summary>
 internal static class TextosDoVigia
 {
-    private static bool Portugues(string? idioma)
+    internal static bool Portugues(string? idioma)
     {
         // Examples: pt-BR and pt_PT both split to "pt"; "Português" lowercases to a string
         // containing "portug"; null or any other code falls back to English.
