@@ -224,12 +224,13 @@ public sealed class Jogo
         Console.WriteLine($"[host] imagem {textura.width}x{textura.height} gravada em {arquivo}");
     }
 
+    /// <summary>A 32-bit BMP; a positive height keeps the texture's rows bottom-up.</summary>
     private static byte[] Bmp(byte[] bgra, int w, int h)
     {
         var saida = new MemoryStream();
         var b = new BinaryWriter(saida);
         b.Write((byte)'B'); b.Write((byte)'M'); b.Write(54 + bgra.Length); b.Write(0); b.Write(54);
-        b.Write(40); b.Write(w); b.Write(-h); b.Write((short)1); b.Write((short)32); b.Write(0); b.Write(bgra.Length);
+        b.Write(40); b.Write(w); b.Write(h); b.Write((short)1); b.Write((short)32); b.Write(0); b.Write(bgra.Length);
         b.Write(2835); b.Write(2835); b.Write(0); b.Write(0);
         b.Write(bgra);
         return saida.ToArray();
