@@ -74,10 +74,7 @@ public sealed class PluginHost : IDisposable
     /// <summary>An HTTP listener on a free loopback port; each request goes to atender.</summary>
     public static HttpListener Ouvir(Func<HttpListenerContext, Task> atender, out int porta)
     {
-        var livre = new TcpListener(IPAddress.Loopback, 0);
-        livre.Start();
-        porta = ((IPEndPoint)livre.LocalEndpoint).Port;
-        livre.Stop();
+        porta = PortaLivre();
         var http = new HttpListener();
         http.Prefixes.Add($"http://127.0.0.1:{porta}/");
         http.Start();
@@ -91,6 +88,16 @@ public sealed class PluginHost : IDisposable
             }
         });
         return http;
+    }
+
+    /// <summary>A loopback port nobody listens on right now.</summary>
+    public static int PortaLivre()
+    {
+        var livre = new TcpListener(IPAddress.Loopback, 0);
+        livre.Start();
+        var porta = ((IPEndPoint)livre.LocalEndpoint).Port;
+        livre.Stop();
+        return porta;
     }
 
     private static void Saindo(bool valor) =>

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using FMActionLink.FMSH;
 
@@ -32,15 +31,6 @@ public class SaveWatcherTests
         }
 
         public void Dispose() => http.Close();
-    }
-
-    static int PortaLivre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var porta = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return porta;
     }
 
     static string Agenda(string save, string auto, string tracker) =>
@@ -124,7 +114,7 @@ public class SaveWatcherTests
     {
         var http = new HttpClient();
         var semPorta = new ClienteDoVigia(() => null, http);
-        var livre = PortaLivre();
+        var livre = PluginHost.PortaLivre();
         var recusa = new ClienteDoVigia(() => livre, http);
         Assert.Equal(SituacaoDoApp.Fechado, await semPorta.VerSituacao(1));
         Assert.Equal(SituacaoDoApp.Fechado, await recusa.VerSituacao(1));

@@ -52,9 +52,6 @@ namespace UnityEngine
         internal static readonly System.Diagnostics.Stopwatch Relogio = System.Diagnostics.Stopwatch.StartNew();
         internal static float frameTime;
         public static float unscaledTime => frameTime;
-        public static float time => frameTime;
-        public static int frameCount { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
     }
 
     public static class Application
@@ -91,8 +88,6 @@ namespace UnityEngine
         public static float Sign(float f) => f >= 0f ? 1f : -1f;
         public static float Sin(float f) => MathF.Sin(f);
         public static float Cos(float f) => MathF.Cos(f);
-        public static float Sqrt(float f) => MathF.Sqrt(f);
-        public static float Pow(float f, float p) => MathF.Pow(f, p);
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
     }
 
@@ -253,7 +248,6 @@ namespace UnityEngine
         public byte[] RawData { get; private set; }
         /// <summary>The encoded image after ImageConversion.LoadImage.</summary>
         public byte[] EncodedData { get; internal set; }
-        public int Applies { get; private set; }
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
@@ -264,12 +258,6 @@ namespace UnityEngine
 
         internal void Resize(int w, int h, TextureFormat f) { width = w; height = h; format = f; }
 
-        public void LoadRawTextureData(Il2CppStructArray<byte> data)
-        {
-            RawData = ((byte[])data).ToArray();
-            EncodedData = null;
-        }
-
         public void LoadRawTextureData(IntPtr data, int size)
         {
             RawData = new byte[size];
@@ -277,8 +265,7 @@ namespace UnityEngine
             EncodedData = null;
         }
 
-        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) => Applies++;
-        public void Apply() => Applies++;
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
     public static class ImageConversion
@@ -306,7 +293,5 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public static bool LoadImage(Texture2D tex, Il2CppStructArray<byte> data, bool markNonReadable) => LoadImage(tex, data);
     }
 }

@@ -58,10 +58,7 @@ namespace GameStandIns
         /// <summary>One frame of the engine.</summary>
         public static void Frame()
         {
-            var agora = UnityEngine.Time.Relogio.Elapsed.TotalSeconds;
-            UnityEngine.Time.unscaledDeltaTime = (float)agora - UnityEngine.Time.frameTime;
-            UnityEngine.Time.frameTime = (float)agora;
-            UnityEngine.Time.frameCount++;
+            UnityEngine.Time.frameTime = (float)UnityEngine.Time.Relogio.Elapsed.TotalSeconds;
             Layout();
             AplicarEntrada();
             foreach (var c in componentes.ToList()) Chamar(c, "Update");
@@ -182,7 +179,7 @@ namespace GameStandIns
                         el.repinturasPedidas = 0;
                         if (el.generateVisualContent != null)
                         {
-                            el.generateVisualContent.Invoke(new MeshGenerationContext(el));
+                            el.generateVisualContent.Invoke(new MeshGenerationContext());
                             Repaints++;
                         }
                     }

@@ -342,7 +342,7 @@ namespace UnityEngine.UIElements
     public enum LineCap { Butt, Round }
     public enum FillRule { NonZero, OddEven }
 
-    /// <summary>Records the paths it is given; nothing is rasterised.</summary>
+    /// <summary>Takes the paths it is given; nothing is rasterised.</summary>
     public class Painter2D : Il2CppSystem.Object
     {
         public float lineWidth { get; set; }
@@ -350,22 +350,17 @@ namespace UnityEngine.UIElements
         public Color fillColor { get; set; }
         public LineCap lineCap { get; set; }
         public Gradient strokeGradient { get; set; }
-        public int Strokes { get; private set; }
-        public int Fills { get; private set; }
-        private readonly List<Vector2> caminho = new();
 
-        public void BeginPath() => caminho.Clear();
-        public void MoveTo(Vector2 pos) => caminho.Add(pos);
-        public void LineTo(Vector2 pos) => caminho.Add(pos);
-        public void ClosePath() { if (caminho.Count > 0) caminho.Add(caminho[0]); }
-        public void Stroke() => Strokes++;
-        public void Fill(FillRule fillRule = FillRule.NonZero) => Fills++;
+        public void BeginPath() { }
+        public void MoveTo(Vector2 pos) { }
+        public void LineTo(Vector2 pos) { }
+        public void ClosePath() { }
+        public void Stroke() { }
+        public void Fill(FillRule fillRule = FillRule.NonZero) { }
     }
 
     public class MeshGenerationContext : Il2CppSystem.Object
     {
-        public VisualElement visualElement { get; }
         public Painter2D painter2D { get; } = new();
-        public MeshGenerationContext(VisualElement ve) { visualElement = ve; }
     }
 }

@@ -52,7 +52,6 @@ namespace UnityEngine.UIElements
         public Length x, y;
         public float z;
         public TransformOrigin(Length x, Length y) { this.x = x; this.y = y; z = 0; }
-        public static TransformOrigin Initial() => new(Length.Percent(50), Length.Percent(50));
     }
 
     public struct Background
