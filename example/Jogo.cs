@@ -44,7 +44,7 @@ public sealed class Jogo
             case "quit": return false;
             case "help":
                 Console.WriteLine("[host] save ID YYYY-MM-DD | date YYYY-MM-DD | unload | people UID... | lang CODE [ACTIONS-WORD] | version V\n" +
-                                  "[host] profile UID [plain|banner|sidemenus|custom|staff] [key|text|both] | close\n" +
+                                  "[host] profile UID [plain|banner|sidemenus|bannermenus|custom|staff] [key|text|both] | close\n" +
                                   "[host] mouse X Y|NAME | click [X Y|NAME] | down | up | drag NAME|X Y TO-X TO-Y | scroll DY | esc\n" +
                                   "[host] wait SECONDS | tree [NAME] | shot FILE | repaints | quit");
                 break;
@@ -125,7 +125,7 @@ public sealed class Jogo
         tela = Caixa("PlayerProfileScreen", new Rect(0, 0, 1920, 1080));
         // The banner header (also under the custom header) holds the actions box higher up, so
         // the Player Data button hanging under it stays inside the header.
-        var banner = layout is "banner" or "custom";
+        var banner = layout is "banner" or "custom" or "bannermenus";
         var cabecalho = Caixa(banner ? "report-player-banner-main" : layout == "staff" ? "report-non-player-header" : "ReportHeader", new Rect(0, 60, 1920, 200));
         tela.Add(cabecalho);
         if (id is "key" or "both")
@@ -159,10 +159,10 @@ public sealed class Jogo
         botaoAcoes.Add(new TextElement { text = acoes, name = "actions-text" });
         caixaDeAcoes.Add(botaoAcoes);
         cabecalho.Add(caixaDeAcoes);
-        if (layout == "sidemenus")
+        if (layout is "sidemenus" or "bannermenus")
         {
-            caixaDeAcoes.HostBox = new Rect(900, 210, 120, 40);
-            cabecalho.Add(Caixa("header-training-dropdowns", new Rect(1500, 210, 380, 40)));
+            caixaDeAcoes.HostBox = new Rect(900, banner ? 150 : 210, 120, 40);
+            cabecalho.Add(Caixa("header-training-dropdowns", new Rect(1500, banner ? 150 : 210, 380, 40)));
         }
         var corpo = Caixa("ReportBody", new Rect(0, 260, 1920, 820));
         corpo.Add(new Label($"attributes of player {uid}") { name = "body-text", HostBox = new Rect(40, 300, 600, 30) });

@@ -277,7 +277,7 @@ namespace FMActionLink.FMSH
             try
             {
                 // Posts with no body to loopback, with uid and acao as query values.
-                var resp = await Http.PostAsync($"http://127.0.0.1:{porta}/api/jogo/abrir-jogador?uid={id}&acao={acao}", null);
+                using var resp = await Http.PostAsync($"http://127.0.0.1:{porta}/api/jogo/abrir-jogador?uid={id}&acao={acao}", null);
 
                 // Any 2xx status is success. 404 or 405 becomes VersaoSemRecurso, and any other
                 // status is treated like no app, which leads Levar to launch.

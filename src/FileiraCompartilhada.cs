@@ -241,16 +241,18 @@ namespace FMActionLink.FMSH
         internal static bool NaMrTini(VisualElement caixaDeAcoes) => SkinDosBotoes(caixaDeAcoes) == "pelritec";
 
         /// <summary>
-        /// A casa da fileira: a linha do cabeçalho na Jonukas, o pai da caixa com os menus do PelriTec, ou a própria caixa.
+        /// A casa da fileira: a linha do cabeçalho na Jonukas, a própria caixa sob a banner do FM27, o pai da caixa com os menus do
+        /// PelriTec, ou a própria caixa.
         /// </summary>
         private static VisualElement CasaDaFileira(VisualElement caixaDeAcoes)
         {
-            // Precedence is the Jonukas header line first, then the box's parent when the PelriTec
+            // Precedence is the Jonukas header line first, then the box itself under an FM27 banner
+            // (the row is placed relative to the box), then the box's parent when the PelriTec
             // menus are present, and otherwise the box itself.
             var casa = NaJonukas(caixaDeAcoes)?.Linha;
             if (casa == null)
             {
-                if (MenusDaPelriTec(caixaDeAcoes) == null) return caixaDeAcoes;
+                if (MenusDaPelriTec(caixaDeAcoes) == null || CabecalhoFm27(caixaDeAcoes) != null) return caixaDeAcoes;
                 casa = caixaDeAcoes.hierarchy.parent;
             }
             return casa;

@@ -77,6 +77,7 @@ public class ProfileButtonsTests
     [InlineData("plain")]
     [InlineData("banner")]
     [InlineData("sidemenus")]
+    [InlineData("bannermenus")]
     [InlineData("custom")]
     public void The_row_is_placed_by_layout(string layout)
     {
@@ -94,6 +95,8 @@ public class ProfileButtonsTests
                 Assert.True(r.xMin >= Achar("ActionsButton").worldBound.xMax);
                 break;
             case "banner":
+            case "bannermenus":
+                Assert.Equal("FrameActions", fileira.parent.name);
                 Assert.True(r.xMax <= caixa.xMin && r.yMin >= caixa.yMax);
                 break;
             case "sidemenus":
