@@ -10,9 +10,6 @@ using SI.Bindable;
 using SI.Core;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using Delegaticus = SI.Bindable.PanelManager.PanelReadyDelegate;
-using Contaticus = SI.Bindable.PanelManager.PanelClosedDelegate;
-using Novaticus = SI.Bindable.PanelManager.NewHighestPanelAfterClosingDelegate;
 
 namespace FMActionLink.FMSH;
 
@@ -46,9 +43,9 @@ internal static partial class OlharDaTela
     /// Created once and reused, so each new PanelManager instance receives the same handler
     /// objects.
     /// </summary>
-    private static Delegaticus aoFicarPronto;
-    private static Contaticus aoFechar;
-    private static Novaticus aoDescobrir;
+    private static PanelManager.PanelReadyDelegate aoFicarPronto;
+    private static PanelManager.PanelClosedDelegate aoFechar;
+    private static PanelManager.NewHighestPanelAfterClosingDelegate aoDescobrir;
 
     /// Se agora é hora de procurar o botão de Ações.
     public static bool Procurando =>
@@ -103,9 +100,9 @@ internal static partial class OlharDaTela
             {
                 return;
             }
-            aoFicarPronto ??= (Delegaticus)new Action<Panel>(_ => Mudou());
-            aoFechar ??= (Contaticus)new Action<PanelID, uint>((_, _) => Mudou());
-            aoDescobrir ??= (Novaticus)new Action<Panel>(_ => Mudou());
+            aoFicarPronto ??= new Action<Panel>(_ => Mudou());
+            aoFechar ??= new Action<PanelID, uint>((_, _) => Mudou());
+            aoDescobrir ??= new Action<Panel>(_ => Mudou());
             pm.OnPanelReady += aoFicarPronto;
             pm.OnPanelClosed += aoFechar;
             pm.OnNewHighestPanelAfterClosing += aoDescobrir;

@@ -23,7 +23,7 @@ using UnityEngine.InputSystem;
 using UnityEngine.TextCore.LowLevel;
 using UnityEngine.UIElements;
 using Button = UnityEngine.UIElements.Button;
-using Font = UnityEngine.TextCore.Text.FontAsset;
+using FontAsset = UnityEngine.TextCore.Text.FontAsset;
 using Image = SI.UI.Image;
 using Object = UnityEngine.Object;
 using Time = UnityEngine.Time;
@@ -170,8 +170,8 @@ namespace FMActionLink.FMSH
         /// Shared with other classes through Texto callers. It stays null when loading failed, and
         /// CarregarRecursos then tries again at the next insertion.
         /// </summary>
-        internal static Font fonteTexto;
-        private static Font fonteMarca;
+        internal static FontAsset fonteTexto;
+        private static FontAsset fonteMarca;
         /// <summary>
         /// Set once by OnApplicationQuit. From then on Update does nothing.
         /// </summary>
@@ -1058,7 +1058,7 @@ namespace FMActionLink.FMSH
         }
 
         /// <summary>Texto sem margens nem preenchimento, com a fonte dada quando ela carregou.</summary>
-        internal static TextElement Texto(string conteudo, float tamanho, Color cor, Font fonte, float espaco)
+        internal static TextElement Texto(string conteudo, float tamanho, Color cor, FontAsset fonte, float espaco)
         {
             var el = new TextElement();
             el.text = conteudo;
@@ -1103,13 +1103,13 @@ namespace FMActionLink.FMSH
                 fonteMarca = CarregarFonte(Path.Combine(pasta, "KaushanScript-Regular.ttf"));
         }
 
-        private static Font CarregarFonte(string caminho)
+        private static FontAsset CarregarFonte(string caminho)
         {
             try
             {
                 // Unity's FontAsset.CreateFontAsset with face 0, a 90-point sampling size, padding
                 // 9, SDF rendering and a 1024×1024 atlas.
-                var asset = Font.CreateFontAsset(caminho, 0,
+                var asset = FontAsset.CreateFontAsset(caminho, 0,
                     90, 9, GlyphRenderMode.SDFAA, 1024, 1024);
                 if (asset == null)
                     Plugin.Registro.LogWarning("[FMSH] fonte nao carregou: " + caminho);
