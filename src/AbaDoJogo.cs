@@ -261,7 +261,7 @@ internal sealed class AbaDoJogo
         // half-second window is still open.
         if (!varrer && abasNaTela == abasNaLeitura && Time.unscaledTime < proximaLeituraDasPecas) return;
         abasNaLeitura = abasNaTela;
-        proximaLeituraDasPecas = Time.unscaledTime + 0.5f;
+        proximaLeituraDasPecas = Time.unscaledTime + SegundosEntreLeiturasDasPecas;
 
         pecasDoJogo.Clear();
         foreach (var botaoDoJogo in BotoesDoJogo())

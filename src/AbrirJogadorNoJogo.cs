@@ -99,13 +99,13 @@ namespace FMActionLink.FMSH {
                 Atender,
                 texto => Plugin.Registro.LogWarning($"[FMSH] abrir no jogo: {texto}"));
 
-            if (!porta.Iniciar(47615)) {
+            if (!porta.Iniciar(PortaDoJogo.PrimeiraPorta)) {
                 Plugin.Registro.LogWarning(
                     "[FMSH] abrir no jogo: nenhuma porta livre entre 47615 e 47624; recurso desligado");
                 return;
             }
 
-            var conteudo = $"{{\"porta\":{porta.Porta},\"pid\":{Pid},\"versao\":\"2.3.1\",\"recursos\":[\"abrir-jogador\"]}}";
+            var conteudo = $"{{\"porta\":{porta.Porta},\"pid\":{Pid},\"versao\":\"{Plugin.Version}\",\"recursos\":[\"abrir-jogador\"]}}";
             var aviso = PastaDoApp.GravarPortaDoJogo(Documentos, conteudo);
             Plugin.Registro.LogInfo(
                 $"[FMSH] abrir no jogo: porta {porta.Porta}" + (aviso == null ? " (app não instalado: porta_do_jogo.json não gravado)" : ", " + aviso));
@@ -135,7 +135,7 @@ namespace FMActionLink.FMSH {
                     // Answers on the request thread without touching the queue; save is written as
                     // JSON null when Ler returns null.
                     var save = LeitorDoJogo.Ler();
-                    return new(200, $"{{\"ok\":true,\"versao\":\"2.3.1\",\"save\":{(save is { } s ? s.IdDoSave.ToString() : "null")},\"recursos\":[\"abrir-jogador\"]}}");
+                    return new(200, $"{{\"ok\":true,\"versao\":\"{Plugin.Version}\",\"save\":{(save is { } s ? s.IdDoSave.ToString() : "null")},\"recursos\":[\"abrir-jogador\"]}}");
                 }
                 case ("POST", "/abrir-jogador"):
                     return PedirAbertura(pedido);

@@ -302,7 +302,7 @@ namespace FMActionLink.FMSH
                     fileira.style.top = new Length(100, LengthUnit.Percent);
                     fileira.style.height = new Length(100, LengthUnit.Percent);
                     fileira.style.marginTop = 4f;
-                    fileira.style.marginRight = new Length(8);
+                    fileira.style.marginRight = FolgaAntesDoAcoes;
                     casa.hierarchy.Add(fileira);
                 }
                 else if (tini == null)

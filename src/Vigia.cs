@@ -741,7 +741,7 @@ namespace FMActionLink.FMSH
             // down in this method.
             PlayerDataNoJogo.NovaTela(pai, botaoAcoes, () => AcharId(raiz, acoesDaTela));
             var perfil = CriarBotaoFmsh(botaoAcoes, NomeDoBotao, "Player Profile", () => Levar(raiz, "perfil"));
-            var comparar = CriarBotaoFmsh(botaoAcoes, "fmsh-teste-botao-comparar", "Compare", () => Levar(raiz, "escolher"));
+            var comparar = CriarBotaoFmsh(botaoAcoes, NomeDoBotao + "-comparar", "Compare", () => Levar(raiz, "escolher"));
             // The row itself ignores picking, so only the buttons inside it take the mouse.
             var fileira = new VisualElement { name = "actionlink-group-000-fmsh", pickingMode = PickingMode.Ignore };
             fileira.style.flexDirection = FlexDirection.Row;
@@ -759,7 +759,7 @@ namespace FMActionLink.FMSH
             avisoEtiqueta.style.paddingRight = 6;
             avisoEtiqueta.style.paddingTop = 2;
             avisoEtiqueta.style.paddingBottom = 2;
-            avisoEtiqueta.style.backgroundColor = new Color(5 / 255f, 9 / 255f, 14 / 255f, 0.85f);
+            avisoEtiqueta.style.backgroundColor = VidroBase;
             avisoEtiqueta.style.borderTopLeftRadius = 3;
             avisoEtiqueta.style.borderTopRightRadius = 3;
             avisoEtiqueta.style.borderBottomLeftRadius = 3;
@@ -1231,7 +1231,7 @@ namespace FMActionLink.FMSH
                 bt.Acumulado = acumulado;
                 // The sweep is clipped to the full box with an 8 px chamfer, cached together with
                 // the path.
-                bt.FormaDoReflexo = Chanfro(r, 8);
+                bt.FormaDoReflexo = Chanfro(r, ChanfroDosBotoes);
             }
             var tocar = bt.Contorno;
             var acumular = bt.Acumulado;
