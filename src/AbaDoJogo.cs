@@ -399,9 +399,9 @@ internal sealed class AbaDoJogo
     }
 
     /// <summary>
-    /// Tests the hover bit of the element's pseudo-states through integer casts.
+    /// Tests the hover bit of the element's pseudo-states.
     /// </summary>
-    private static bool MouseEmCima(VisualElement el) => ((int)el.pseudoStates & (int)PseudoStates.Hover) != 0;
+    private static bool MouseEmCima(VisualElement el) => (el.pseudoStates & PseudoStates.Hover) != 0;
 
     private static void TrocarClasse(VisualElement el, string sai, string entra)
     {

@@ -399,10 +399,9 @@ namespace FMActionLink.FMSH
             if (float.IsNaN(fimDaAba.xMax) || float.IsNaN(caixa.yMin) || float.IsNaN(cabe.xMin) || float.IsNaN(alturaDaFileira)) return;
 
             // com a aba extra posicionada, a fileira vai depois dela
-            var partes = PosicionarAbaExtra(casa, registrar: false);
             // When the extra tab was placed, the row follows the tab instead of the last tab in
             // TabButtons; a NaN from the tab also skips the move.
-            if (partes is { } abaExtra) { fimDaAba = abaExtra; if (float.IsNaN(fimDaAba.xMax)) return; }
+            if (PosicionarAbaExtra(casa, registrar: false) is { } abaExtra) { fimDaAba = abaExtra; if (float.IsNaN(fimDaAba.xMax)) return; }
             // Coordinates are converted from world space into the home element's space; for
             // example, a tab ending at world x 600 in a home starting at x 100 gives left 600 −
             // 100 + 4 = 504.

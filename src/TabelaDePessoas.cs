@@ -49,7 +49,7 @@ internal static class TabelaDePessoas
 
         for (int inicio = 0; inicio < vetor.Ponteiros; inicio += PonteirosPorBloco)
         {
-            int blocos = (int)Math.Min(PonteirosPorBloco, vetor.Ponteiros - inicio);
+            int blocos = Math.Min(PonteirosPorBloco, vetor.Ponteiros - inicio);
             // The last block is shorter; with 70000 pointers, the second block starts at 65536 and
             // reads 4464 pointers.
             var bloco  = lerBytes(vetor.Inicio + inicio * 8L, blocos * 8);
