@@ -106,9 +106,9 @@ namespace FMActionLink.FMSH {
             }
 
             var conteudo = $"{{\"porta\":{porta.Porta},\"pid\":{Pid},\"versao\":\"{Plugin.Version}\",\"recursos\":[\"abrir-jogador\"]}}";
-            var aviso = PastaDoApp.GravarPortaDoJogo(Documentos, conteudo);
+            var caminho = PastaDoApp.GravarPortaDoJogo(Documentos, conteudo);
             Plugin.Registro.LogInfo(
-                $"[FMSH] abrir no jogo: porta {porta.Porta}" + (aviso == null ? " (app não instalado: porta_do_jogo.json não gravado)" : ", " + aviso));
+                $"[FMSH] abrir no jogo: porta {porta.Porta}" + (caminho == null ? " (app não instalado: porta_do_jogo.json não gravado)" : ", " + caminho));
 
             // Also deletes the port file at process exit, for the case where Encerrar is never
             // called; the pid is passed along with the folder.
@@ -162,13 +162,13 @@ namespace FMActionLink.FMSH {
             }
 
             // "save" e "indice" são opcionais.
-            long? save = pedido.Parametros.TryGetValue("save", out var saveTxt) && long.TryParse(saveTxt, out var s2)
-                ? s2
+            long? save = pedido.Parametros.TryGetValue("save", out var saveTxt) && long.TryParse(saveTxt, out var saveLido)
+                ? saveLido
                 : null;
             // A save or indice that does not parse counts as absent rather than rejected;
             // indiceProposto is passed through to IndiceDaPessoa.
-            int? indiceProposto = pedido.Parametros.TryGetValue("indice", out var indiceTxt) && int.TryParse(indiceTxt, out var ip)
-                ? ip
+            int? indiceProposto = pedido.Parametros.TryGetValue("indice", out var indiceTxt) && int.TryParse(indiceTxt, out var indiceLido)
+                ? indiceLido
                 : null;
 
             if (!LeitorDoJogo.BuildConhecida)
@@ -288,13 +288,13 @@ namespace FMActionLink.FMSH {
         /// <summary>O PanelID com o nome interno do painel dentre os já carregados em
         /// PanelManager.Panels — null quando não está.</summary>
         static PanelID PainelCarregado(PanelManager gerenciador) {
-            var painel = gerenciador.Panels;
-            if (painel == null)
+            var paineis = gerenciador.Panels;
+            if (paineis == null)
                 return null;
 
             // Linear search by asset name: null entries are skipped and the first match wins.
-            for (var k = 0; k < painel.Count; k++)
-                if (painel[k] is { } id && id.name == PainelDoJogador)
+            for (var k = 0; k < paineis.Count; k++)
+                if (paineis[k] is { } id && id.name == PainelDoJogador)
                     return id;
 
             return null;

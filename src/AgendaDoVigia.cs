@@ -135,7 +135,7 @@ namespace FMActionLink.FMSH {
         static ItemDaAgenda Item(TipoDeItem tipo, JsonElement elemento) {
             // Any object in "ja_salva" marks the item done; null or any other kind of value leaves
             // it pending.
-            if (elemento.TryGetProperty("ja_salva", out var preenchido) && preenchido.ValueKind == JsonValueKind.Object)
+            if (elemento.TryGetProperty("ja_salva", out var jaSalva) && jaSalva.ValueKind == JsonValueKind.Object)
                 return null;
 
             // A JSON null date makes GetString return null, so TryParseExact fails and only this

@@ -14,7 +14,7 @@ internal static class DataDoJogo
     /// <summary>
     /// O primeiro ano aceito na data do save
     /// </summary>
-    public const int PrimeiroAnoDoMundo = 2000;
+    public const int PrimeiroAnoAceito = 2000;
     private const int UltimoAnoAceito = 2200;
 
     public static DateOnly? Decodificar(uint bruto)
@@ -25,7 +25,7 @@ internal static class DataDoJogo
         // Only the low 9 bits are read as the day, so bits 9 to 15 are ignored.
         var diaDoAno = (int)(bruto & 0x1FF);
 
-        if (ano < PrimeiroAnoDoMundo || ano > UltimoAnoAceito || diaDoAno < 1 || diaDoAno > 366)
+        if (ano < PrimeiroAnoAceito || ano > UltimoAnoAceito || diaDoAno < 1 || diaDoAno > 366)
             return null;
 
         var data = new DateOnly(ano, 1, 1).AddDays(diaDoAno - 1);

@@ -66,7 +66,7 @@ namespace FMActionLink.FMSH
         /// Eight rounded coordinates of the last logged frame, shared by the FM27 and Jonukas
         /// branches; the Jonukas branch fills the last two slots with zeros.
         /// </summary>
-        private static (int, int, int, int, int, int, int, int) posicaoFm27Relatada;
+        private static (int, int, int, int, int, int, int, int) quadroRelatado;
         /// <summary>
         /// Holds the four Jonukas header elements found by one lookup, kept in the static cache
         /// until the box changes or Linha or Acoes leave their panel.
@@ -147,10 +147,10 @@ namespace FMActionLink.FMSH
         internal static float FimDosSelos(Jonukas j)
         {
             // The seals are taken as the children of the pf-st-reihe element on the header line.
-            var fim = FilhoComClasse(j.Linha, "pf-st-reihe");
+            var selos = FilhoComClasse(j.Linha, "pf-st-reihe");
             // Hidden seals and seals one pixel wide or narrower are skipped, so the row follows
             // the last seal that is actually drawn.
-            var ultimo = fim == null ? null : Filhos(fim).LastOrDefault(c => c.resolvedStyle.display != DisplayStyle.None && c.worldBound.width > 1f);
+            var ultimo = selos == null ? null : Filhos(selos).LastOrDefault(c => c.resolvedStyle.display != DisplayStyle.None && c.worldBound.width > 1f);
             // With no drawn seal, the row starts 4 px after the right edge of Acoes; for example,
             // Acoes ending at x 640 gives 644.
             return ultimo?.worldBound.xMax ?? j.Acoes.worldBound.xMax + FolgaSemSelos;
@@ -265,17 +265,17 @@ namespace FMActionLink.FMSH
         {
             // These lookups are made before the row exists, and their results pick which of the
             // four creation branches below runs.
-            var tini = MenusDaPelriTec(caixaDeAcoes);
+            var caixaDeMenus = MenusDaPelriTec(caixaDeAcoes);
             var casa = CasaDaFileira(caixaDeAcoes);
             var cabecalho = CabecalhoFm27(caixaDeAcoes);
             var naJonukas = NaJonukas(caixaDeAcoes) != null;
             // Logs the chosen placement on every call, even when the row already exists and only
             // the group is being replaced.
-            Plugin.Registro.LogInfo("[FMSH] fileira: " + (naJonukas ? "Jonukas: depois dos selos de estado" : cabecalho != null ? "FM27 (" + cabecalho + "): à esquerda do Player Data" : tini == null ? "ao lado do Acções" : "PelriTec: depois da última aba"));
+            Plugin.Registro.LogInfo("[FMSH] fileira: " + (naJonukas ? "Jonukas: depois dos selos de estado" : cabecalho != null ? "FM27 (" + cabecalho + "): à esquerda do Player Data" : caixaDeMenus == null ? "ao lado do Acções" : "PelriTec: depois da última aba"));
             // Clearing both report fields makes the next follow-up call log the position again,
             // even if it matches the last one logged.
             posicaoRelatada = null;
-            posicaoFm27Relatada = default;
+            quadroRelatado = default;
             // An existing row is reused as it is; the styling below runs only when the row is
             // first created in this home element.
             var fileira = Filhos(casa).FirstOrDefault(c => c.name == NomeDaFileira);
@@ -305,7 +305,7 @@ namespace FMActionLink.FMSH
                     fileira.style.marginRight = FolgaAntesDoAcoes;
                     casa.hierarchy.Add(fileira);
                 }
-                else if (tini == null)
+                else if (caixaDeMenus == null)
                 {
                     // sem os menus do PelriTec, a fileira entra na própria caixa, logo depois do botão de Ações
                     caixaDeAcoes.style.flexDirection = FlexDirection.Row;
@@ -372,9 +372,9 @@ namespace FMActionLink.FMSH
                     // Rounding to whole pixels means sub-pixel jitter does not produce a new log
                     // line.
                     var frame = (Round(posFm27.xMin), Round(posFm27.xMax), Round(posFm27.yMin), Round(posFm27.yMax), Round(caixaFm27.xMin), Round(caixaFm27.xMax), Round(caixaFm27.yMin), Round(caixaFm27.yMax));
-                    if (frame != posicaoFm27Relatada)
+                    if (frame != quadroRelatado)
                     {
-                        posicaoFm27Relatada = frame;
+                        quadroRelatado = frame;
                         Relatar($"FM27: fileira x {posFm27.xMin:0}-{posFm27.xMax:0}, y {posFm27.yMin:0}-{posFm27.yMax:0}; Acções x {caixaFm27.xMin:0}-{caixaFm27.xMax:0}, y {caixaFm27.yMin:0}-{caixaFm27.yMax:0}");
                     }
                 }
@@ -393,10 +393,10 @@ namespace FMActionLink.FMSH
             if (ultima == null) { Relatar("PelriTec: nenhuma aba visível"); return; }
             var fimDaAba = ultima.worldBound;
             var caixa = caixaDeAcoes.worldBound;
-            var cabe = casa.worldBound;
+            var casaNaTela = casa.worldBound;
             var alturaDaFileira = fileira.layout.height;
             // Any NaN bound means layout has not run yet, so nothing is moved on this call.
-            if (float.IsNaN(fimDaAba.xMax) || float.IsNaN(caixa.yMin) || float.IsNaN(cabe.xMin) || float.IsNaN(alturaDaFileira)) return;
+            if (float.IsNaN(fimDaAba.xMax) || float.IsNaN(caixa.yMin) || float.IsNaN(casaNaTela.xMin) || float.IsNaN(alturaDaFileira)) return;
 
             // com a aba extra posicionada, a fileira vai depois dela
             // When the extra tab was placed, the row follows the tab instead of the last tab in
@@ -405,10 +405,10 @@ namespace FMActionLink.FMSH
             // Coordinates are converted from world space into the home element's space; for
             // example, a tab ending at world x 600 in a home starting at x 100 gives left 600 −
             // 100 + 4 = 504.
-            var esquerda = fimDaAba.xMax - cabe.xMin + FolgaDaUltimaAba;
+            var esquerda = fimDaAba.xMax - casaNaTela.xMin + FolgaDaUltimaAba;
             // For example, a box center at y 250, a home top at y 200 and a row 30 px tall give
             // top 250 − 200 − 15 = 35.
-            var topo = caixa.center.y - cabe.yMin - alturaDaFileira / 2f;   // centrada na altura da caixa de Ações
+            var topo = caixa.center.y - casaNaTela.yMin - alturaDaFileira / 2f;   // centrada na altura da caixa de Ações
             if (Math.Abs(fileira.resolvedStyle.left - esquerda) > 0.5f) fileira.style.left = esquerda;
             if (Math.Abs(fileira.resolvedStyle.top - topo) > 0.5f) fileira.style.top = topo;
 
@@ -419,7 +419,7 @@ namespace FMActionLink.FMSH
                 // The scale is the space left before the menus divided by the unscaled width: with
                 // menus at x 900, a home at x 100, left 500 and width 400, (900 − 6 − 600) / 400 =
                 // 0.735, kept between 0.6 and 0.85.
-                var escala = Math.Clamp((caixaDosMenus.xMin - FolgaDosMenus - (cabe.xMin + esquerda)) / largura, EscalaMinimaNaPelriTec, EscalaNaPelriTec);
+                var escala = Math.Clamp((caixaDosMenus.xMin - FolgaDosMenus - (casaNaTela.xMin + esquerda)) / largura, EscalaMinimaNaPelriTec, EscalaNaPelriTec);
                 // The scale is rewritten only when it differs by more than 0.01, so small layout
                 // changes do not keep restyling the row.
                 if (Math.Abs(fileira.resolvedStyle.scale.value.x - escala) > 0.01f) fileira.style.scale = new StyleScale(new Scale(new Vector3(escala, escala, 1f)));
@@ -452,12 +452,12 @@ namespace FMActionLink.FMSH
             // Left is the end of the seals in header-line coordinates, and top centers the row on
             // the ribbon of the actions buttons.
             Mover(f, fim - linha.xMin, centro - linha.yMin - alturaDaFileira / 2f);
-            var aposta = f.worldBound;
+            var posicao = f.worldBound;
             // (x1, x2, y1, y2, selosX, acoesY, 0, 0)
-            var frame = (Round(aposta.xMin), Round(aposta.xMax), Round(aposta.yMin), Round(aposta.yMax), Round(fim), Round(centro), 0, 0);
-            if (frame == posicaoFm27Relatada) return;
-            posicaoFm27Relatada = frame;
-            Relatar($"Jonukas: fileira x {aposta.xMin:0}-{aposta.xMax:0}, y {aposta.yMin:0}-{aposta.yMax:0}; selos até x {fim:0}; centro do Acções y {centro:0}");
+            var frame = (Round(posicao.xMin), Round(posicao.xMax), Round(posicao.yMin), Round(posicao.yMax), Round(fim), Round(centro), 0, 0);
+            if (frame == quadroRelatado) return;
+            quadroRelatado = frame;
+            Relatar($"Jonukas: fileira x {posicao.xMin:0}-{posicao.xMax:0}, y {posicao.yMin:0}-{posicao.yMax:0}; selos até x {fim:0}; centro do Acções y {centro:0}");
         }
 
         /// <summary>

@@ -222,12 +222,12 @@ internal sealed class NavegadorDoJogo : IDisposable
                 $"[FMSH] player data no jogo: o navegador respondeu {(int)resposta.StatusCode} ao handshake " +
                 $"feito a mao: {corpo}");
         }
-        catch (Exception repetir)
+        catch (Exception erroAoRepetir)
         {
             // Any failure here is only logged, so it never replaces the original error that the
             // caller rethrows.
             Plugin.Registro.LogWarning(
-                $"[FMSH] player data no jogo: nao consegui repetir o handshake para ver o 403 ({repetir.Message})");
+                $"[FMSH] player data no jogo: nao consegui repetir o handshake para ver o 403 ({erroAoRepetir.Message})");
         }
     }
 

@@ -49,10 +49,10 @@ internal sealed class PedidoHttp
         }
 
         // The request line is skipped. Header names are matched case-insensitively by prefix.
-        bool venuDeNavegador = linhas.Skip(1).Any(l =>
+        bool veioDeNavegador = linhas.Skip(1).Any(l =>
             l.StartsWith("Origin:", StringComparison.OrdinalIgnoreCase) ||
             l.StartsWith("Sec-Fetch-Site:", StringComparison.OrdinalIgnoreCase));
 
-        return new PedidoHttp { Metodo = partes[0], Caminho = caminho, Parametros = parametros, VeioDeNavegador = venuDeNavegador };
+        return new PedidoHttp { Metodo = partes[0], Caminho = caminho, Parametros = parametros, VeioDeNavegador = veioDeNavegador };
     }
 }

@@ -688,12 +688,12 @@ internal static partial class PlayerDataNoJogo
         var skin = SkinDaTela();
         // A different skin forces a reload. A null skin counts only after the grace period,
         // because it can mean the screen's skin is not detected yet.
-        var certificando = paginaAberta && skin != skinDaPagina
+        var skinMudou = paginaAberta && skin != skinDaPagina
             && (skin != null || agora - telaDesde > SegundosParaDesmentirASkin);
         // Returns when there is no player on screen, or when it is the same player and the skin
         // matches.
-        if (id == null || (id == idPreparado && !certificando)) return;
-        if (!paginaAberta || certificando)
+        if (id == null || (id == idPreparado && !skinMudou)) return;
+        if (!paginaAberta || skinMudou)
         {
             Abrir(id, skin, "preparando");
             return;

@@ -167,12 +167,12 @@ internal sealed class PortaDoJogo
         var corpo  = Encoding.UTF8.GetBytes(resposta.Json);
         // Content-Length counts the UTF-8 bytes of the body rather than its characters, and
         // Connection: close matches the client being disposed right after the write.
-        var status = Encoding.ASCII.GetBytes(
+        var cabecalho = Encoding.ASCII.GetBytes(
             $"HTTP/1.1 {resposta.Codigo} {Frase(resposta.Codigo)}\r\n" +
             $"Content-Type: application/json; charset=utf-8\r\n" +
             $"Content-Length: {corpo.Length}\r\n" +
             $"Connection: close\r\n\r\n");
-        canal.Write(status, 0, status.Length);
+        canal.Write(cabecalho, 0, cabecalho.Length);
         canal.Write(corpo, 0, corpo.Length);
     }
 

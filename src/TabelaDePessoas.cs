@@ -49,16 +49,16 @@ internal static class TabelaDePessoas
 
         for (int inicio = 0; inicio < vetor.Ponteiros; inicio += PonteirosPorBloco)
         {
-            int blocos = Math.Min(PonteirosPorBloco, vetor.Ponteiros - inicio);
+            int ponteirosNoBloco = Math.Min(PonteirosPorBloco, vetor.Ponteiros - inicio);
             // The last block is shorter; with 70000 pointers, the second block starts at 65536 and
             // reads 4464 pointers.
-            var bloco  = lerBytes(vetor.Inicio + inicio * 8L, blocos * 8);
+            var bloco  = lerBytes(vetor.Inicio + inicio * 8L, ponteirosNoBloco * 8);
             if (bloco is null)
             {
                 return null;
             }
 
-            for (int i = 0; i < blocos; i++)
+            for (int i = 0; i < ponteirosNoBloco; i++)
             {
                 var pessoa = BitConverter.ToInt64(bloco, i * 8);
                 if (pessoa == 0)
@@ -93,15 +93,15 @@ internal static class TabelaDePessoas
         }
         // The two words at the list address are taken as the start and end of the pointer storage;
         // for example, 0x1000 and 0x1040 give (0x1040 - 0x1000) / 8 = 8 pointers.
-        var alocado = LerLong(lista.Value, lerBytes);
-        var usado   = LerLong(lista.Value + 8, lerBytes);
-        if (alocado is null or <= 0 || usado is null || usado.Value <= alocado.Value)
+        var inicio = LerLong(lista.Value, lerBytes);
+        var fim    = LerLong(lista.Value + 8, lerBytes);
+        if (inicio is null or <= 0 || fim is null || fim.Value <= inicio.Value)
         {
             return null;
         }
 
-        var caber = (usado.Value - alocado.Value) / 8;
-        return caber > MaximoDePessoas ? null : (alocado.Value, (int)caber);
+        var ponteiros = (fim.Value - inicio.Value) / 8;
+        return ponteiros > MaximoDePessoas ? null : (inicio.Value, (int)ponteiros);
     }
 
     private static uint? UidNaPosicao(long inicio, int posicao, Func<long, int, byte[]?> lerBytes)

@@ -48,11 +48,11 @@ internal static partial class TelaDoJogo
         float porX = Screen.width / (fundoDireito.x - topoEsquerdo.x);
         float porY = Screen.height / (fundoDireito.y - topoEsquerdo.y);
 
-        var janela = new Ponto();
+        var origem = new Ponto();
         if (!Mac.Running)
         {
             // On the Mac the origin stays at (0,0), so nothing is added to the result.
-            ClientToScreen(janelaDoJogo, ref janela);
+            ClientToScreen(janelaDoJogo, ref origem);
         }
 
         int x0 = Mathf.RoundToInt((caixa.xMin - topoEsquerdo.x) * porX);
@@ -61,6 +61,6 @@ internal static partial class TelaDoJogo
         int y1 = Mathf.RoundToInt((caixa.yMax - topoEsquerdo.y) * porY);
         // Width and height are taken from the rounded corners rather than from a rounded size, so
         // the right and bottom edges land exactly on the rounded corner positions.
-        return new RectInt(janela.X + x0, janela.Y + y0, x1 - x0, y1 - y0);
+        return new RectInt(origem.X + x0, origem.Y + y0, x1 - x0, y1 - y0);
     }
 }

@@ -360,7 +360,7 @@ namespace FMActionLink.FMSH
             var raizes = RaizesDaTela(Time.unscaledTime, out var msVarrendo);
             // (bloco do Acções, raiz da tela): os pares saem da busca do Unity quando ela
             // funciona, e da varredura quando ela falhou
-            var achados = new List<(VisualElement bloco, VisualElement perto)>();
+            var achados = new List<(VisualElement bloco, VisualElement raiz)>();
             // Once marked Falhou, the Unity query is never tried again during this run.
             if (buscaDoUnity != BuscaDoUnity.Falhou)
             {
@@ -396,7 +396,7 @@ namespace FMActionLink.FMSH
                 // Each matching text is paired as (text's parent, root). For the profile, the
                 // text's grandparent is the FrameActions container that the insertion loop looks
                 // for.
-                var porVarredura = new List<(VisualElement bloco, VisualElement perto)>();
+                var porVarredura = new List<(VisualElement bloco, VisualElement raiz)>();
                 foreach (var raiz in raizes)
                     foreach (var texto in AcharTextos(raiz, ref elementos))
                         porVarredura.Add((texto.hierarchy.parent, raiz));
@@ -419,7 +419,7 @@ namespace FMActionLink.FMSH
             }
             // Timed before insertion, so the cost measures only the search.
             RegistrarBusca(relogio.Elapsed.TotalMilliseconds, msVarrendo, elementos);
-            foreach (var (bloco, perto) in achados)
+            foreach (var (bloco, raiz) in achados)
             {
                 // For both paths, the block's parent must be the profile container. Any other
                 // Actions text on screen is ignored.
@@ -436,7 +436,7 @@ namespace FMActionLink.FMSH
                     avisouNaoJogador = true;
                     continue;
                 }
-                Inserir(contêiner, bloco, perto);
+                Inserir(contêiner, bloco, raiz);
             }
         }
 
@@ -445,7 +445,7 @@ namespace FMActionLink.FMSH
         /// (VisualElement.Query); o Acções é o texto de um botão da barra, achado dentro do
         /// bloco do perfil.
         /// </summary>
-        private static void AcharPeloUnity(VisualElement raiz, List<(VisualElement bloco, VisualElement perto)> achados, ref int elementos)
+        private static void AcharPeloUnity(VisualElement raiz, List<(VisualElement bloco, VisualElement raiz)> achados, ref int elementos)
         {
             // A name query through the whole root. Each matching element counts as one visited
             // element.
@@ -468,11 +468,11 @@ namespace FMActionLink.FMSH
             for (int i = 0; i < filas.childCount; i++)
             {
                 var fila = filas.ElementAt(i);
-                var cortes = fila.hierarchy;
-                for (int j = 0; j < cortes.childCount; j++)
+                var filhosDaFila = fila.hierarchy;
+                for (int j = 0; j < filhosDaFila.childCount; j++)
                 {
                     elementos++;
-                    var texto = cortes.ElementAt(j).TryCast<TextElement>();
+                    var texto = filhosDaFila.ElementAt(j).TryCast<TextElement>();
                     // The text is trimmed before it is compared with PalavrasDoJogo.Acoes. The
                     // returned row becomes the block that Inserir puts the buttons beside.
                     if (texto != null && texto.text != null && PalavrasDoJogo.Acoes.Contains(texto.text.Trim()))
@@ -804,18 +804,18 @@ namespace FMActionLink.FMSH
                   $"display={el.resolvedStyle.display} caixa={el.worldBound}";
             try
             {
-                var fi = new List<string>();
+                var chavesNovas = new List<string>();
                 // A fresh search that ignores the cache, so the log can show whether the cached
                 // portrait and a new lookup agree.
-                var fotoNova = IdPelaFoto(raiz, acoesDaTela, fi, out var fotoNovaDoId, out string chaveDaFotoNova);
+                var idDaFotoNova = IdPelaFoto(raiz, acoesDaTela, chavesNovas, out var fotoNovaDoId, out string chaveDaFotoNova);
                 var textoIdNovo = IdPeloTexto(raiz, out var textoDoIdNovo);
                 var mesmaFoto = fotoNovaDoId != null && fotoDoId != null && fotoNovaDoId.Pointer == fotoDoId.Pointer;
-                var bImagem = new List<string>();
+                var fotosDePessoa = new List<string>();
                 var pilha = new Stack<VisualElement>();
                 pilha.Push(raiz);
                 // Lists at most MaximoDeRegistrosSemId portraits whose keys start with "person" or
                 // "newgen", in depth-first order.
-                while (pilha.Count > 0 && bImagem.Count < MaximoDeRegistrosSemId)
+                while (pilha.Count > 0 && fotosDePessoa.Count < MaximoDeRegistrosSemId)
                 {
                     var x = pilha.Pop();
                     Image img = null;
@@ -823,16 +823,16 @@ namespace FMActionLink.FMSH
                     var ch = img != null ? ChaveDaImagem(img) : null;
                     if (ch != null && (ch.StartsWith("person", System.StringComparison.OrdinalIgnoreCase)
                         || ch.StartsWith("newgen", System.StringComparison.OrdinalIgnoreCase)))
-                        bImagem.Add(Descrever(img, ch));
+                        fotosDePessoa.Add(Descrever(img, ch));
                     foreach (var filho in Filhos(x)) pilha.Push(filho);
                 }
                 Plugin.Registro.LogInfo($"[FMSH] diagnostico do ID: usado {idUsado ?? "-"}; guardado {idGuardado ?? "-"} " +
                     $"da chave {chaveDaFoto ?? "-"}, " +
                     $"texto guardado '{textoLido ?? "-"}'; " +
                     $"foto guardada agora: {Descrever(fotoDoId, fotoDoId != null ? ChaveDaImagem(fotoDoId) : null)}; " +
-                    $"busca nova: {fotoNova ?? "-"} (mesma foto: {mesmaFoto}) {Descrever(fotoNovaDoId, chaveDaFotoNova)}; " +
+                    $"busca nova: {idDaFotoNova ?? "-"} (mesma foto: {mesmaFoto}) {Descrever(fotoNovaDoId, chaveDaFotoNova)}; " +
                     $"ID no texto da tela: {textoIdNovo ?? "-"}; " +
-                    $"fotos de pessoa na tela: {string.Join(" || ", bImagem)}");
+                    $"fotos de pessoa na tela: {string.Join(" || ", fotosDePessoa)}");
             }
             catch (System.Exception ex)
             {
@@ -1220,30 +1220,30 @@ namespace FMActionLink.FMSH
                 // the button's clipped area.
                 var contorno = Chanfro(new Rect(r.x + 0.75f, r.y + 0.75f, r.width - 1.5f, r.height - 1.5f), 7.7f);
                 // o contorno em duas voltas, para a cauda passar pelo ponto de partida sem quebra
-                var meta = new List<Vector2>(contorno);
+                var duasVoltas = new List<Vector2>(contorno);
                 // The second lap skips its first point, which equals the last point of the first
                 // lap. Seven points become 13, and the total length is exactly two perimeters.
-                meta.AddRange(contorno.GetRange(1, contorno.Count - 1));
-                var acumulado = new float[meta.Count];
-                for (int i = 1; i < meta.Count; i++) acumulado[i] = acumulado[i - 1] + Vector2.Distance(meta[i - 1], meta[i]);
+                duasVoltas.AddRange(contorno.GetRange(1, contorno.Count - 1));
+                var acumulado = new float[duasVoltas.Count];
+                for (int i = 1; i < duasVoltas.Count; i++) acumulado[i] = acumulado[i - 1] + Vector2.Distance(duasVoltas[i - 1], duasVoltas[i]);
                 bt.RetanguloDoContorno = r;
-                bt.Contorno = meta;
+                bt.Contorno = duasVoltas;
                 bt.Acumulado = acumulado;
                 // The sweep is clipped to the full box with an 8 px chamfer, cached together with
                 // the path.
                 bt.FormaDoReflexo = Chanfro(r, ChanfroDosBotoes);
             }
-            var tocar = bt.Contorno;
-            var acumular = bt.Acumulado;
+            var trilha = bt.Contorno;
+            var distancias = bt.Acumulado;
             // One lap. Example: a perimeter of 200 gives ciclo 200 over a total of 400.
-            var ciclo = acumular[acumular.Length - 1] / 2;
+            var ciclo = distancias[distancias.Length - 1] / 2;
             CriarDegrades();
             var p = ctx.painter2D;
             p.lineCap = LineCap.Butt;
             p.lineWidth = 1;
             p.strokeGradient = degradeDaBase;
             // The faint base line always covers one full lap, even with the animation off.
-            Tracar(p, tocar, acumular, 0, ciclo);
+            Tracar(p, trilha, distancias, 0, ciclo);
             if (!Plugin.Animacao.Value) return;
             DesenharReflexo(p, r, bt.InicioDoReflexo, bt.FormaDoReflexo);
             p.lineWidth = 1.5f;
@@ -1258,7 +1258,7 @@ namespace FMActionLink.FMSH
                 // 220, across the start point with no break. The second tail, half a lap later,
                 // runs from 284 to 320.
                 var testa = (sub == 0 ? fase : (fase + 0.5f) % 1f) * ciclo + ciclo;
-                Tracar(p, tocar, acumular, testa - FracaoDaCauda * ciclo, testa);
+                Tracar(p, trilha, distancias, testa - FracaoDaCauda * ciclo, testa);
             }
         }
 
