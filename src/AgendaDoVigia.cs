@@ -43,7 +43,7 @@ namespace FMActionLink.FMSH {
     }
 
     /// <summary>
-    /// Leitura do save_index.json da agenda do Vigia, no formato 1, com um mapa por save em
+    /// Leitura do agenda_do_vigia.json da agenda do Vigia, no formato 1, com um mapa por save em
     /// "saves". Uma agenda de formato diferente é tratada como ausente.
     /// </summary>
     internal sealed class AgendaDoVigia {
@@ -58,7 +58,7 @@ namespace FMActionLink.FMSH {
         AgendaDoVigia(Dictionary<string, List<ItemDaAgenda>> itensPorSave) =>
             this.itensPorSave = itensPorSave;
 
-        /// <summary>O save_index.json inteiro, a partir do texto. Null quando está ausente, é
+        /// <summary>O agenda_do_vigia.json inteiro, a partir do texto. Null quando está ausente, é
         /// inválido ou está num formato que este lado não fala.</summary>
         public static AgendaDoVigia Ler(string json) {
             // Null, empty and whitespace-only text return null without parsing.

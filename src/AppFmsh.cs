@@ -360,11 +360,11 @@ namespace FMActionLink.FMSH
                                     Plugin.Registro.LogWarning("[FMSH] vigia: o app abriu, mas nao recebeu o clique em Player Profile");
                                 }
 
-                                // After 45 s without an answer the loop simply ends, and Liberar
-                                // drops any stored click.
                                 break;
                             }
                         }
+                        // After 45 s without an answer the loop simply ends, and Liberar
+                        // drops any stored click.
                     }
                     finally
                     {

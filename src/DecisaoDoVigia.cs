@@ -35,7 +35,7 @@ internal sealed class Aviso
 
 internal static class DecisaoDoVigia
 {
-    // Quem o vigia guarda no Reconheceu, com o "Ja sei, nao avise de novo" marcado
+    // Chaves de conexao: ficam so na sessao, nunca no arquivo de avisados
     private const string PrefixoDaConexao = "conectar:";
 
     /// <summary>

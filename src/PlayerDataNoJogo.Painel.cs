@@ -63,8 +63,8 @@ internal static partial class PlayerDataNoJogo
     }
 
     /// <summary>
-    /// Hides every child of the body that reaches below the header (other than the header and the
-    /// panel), once each; elements the game adds later are caught on the next frame.
+    /// Hides every child of the body that starts below the header (other than the panel), once
+    /// each; elements the game adds later are caught on the next frame.
     /// </summary>
     private static void EsconderDoCorpo(VisualElement corpo, float fimDoCabecalho)
     {

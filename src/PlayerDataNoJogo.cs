@@ -33,7 +33,7 @@ namespace FMActionLink.FMSH;
 internal static partial class PlayerDataNoJogo
 {
     /// <summary>
-    /// Looked up as a sibling of the actions box's parent in MontarAba.
+    /// Looked up among the children of the actions box's parent in MontarAba.
     /// </summary>
     private const string AbasDoPerfil = "TabButtons";
     /// <summary>

@@ -45,7 +45,7 @@ namespace FMActionLink.FMSH
         /// <summary>Nome do contêiner do perfil do jogador no jogo.</summary>
         private const string ContainerDoPerfil = "FrameActions";
 
-        /// <summary>Raio das pontas dos botões.</summary>
+        /// <summary>Chanfro das pontas dos botões.</summary>
         private const float ChanfroDosBotoes = 8f;
 
         /// <summary>Tempo de uma volta da cauda do contorno.</summary>
@@ -59,7 +59,7 @@ namespace FMActionLink.FMSH
 
         /// <summary>
         /// unscaledTime at which Update may run the next Procurar. Animar sets it to 0 so that the
-        /// search after a screen change runs on the next frame.
+        /// search after a screen change can run in the same Update.
         /// </summary>
         private float proximaBusca;
 
@@ -1264,8 +1264,8 @@ namespace FMActionLink.FMSH
 
         private static void CriarDegrades()
         {
-            // Built once and shared by all buttons. The base check is enough, since both gradients
-            // are assigned together.
+            // Built once and shared by all buttons. Checking one of them is enough, since both
+            // gradients are assigned together.
             if (degradeDaCauda != null) return;
             degradeDaCauda = Degrade(0f, 1f);
             degradeDaBase = Degrade(0.45f, 0.45f);
